@@ -1,0 +1,18 @@
+using System.Windows.Controls;
+
+namespace AssetEditor
+{
+    /// <summary>
+    /// Interaction logic for ClassGrid.xaml
+    /// </summary>
+    public partial class ClassGrid : GridFunctions
+    {
+
+
+        public ClassGrid()
+        {
+            InitializeComponent();
+        }
+
+    }
+}

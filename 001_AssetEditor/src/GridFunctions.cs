@@ -1,0 +1,33 @@
+using AssetParser;
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+
+namespace AssetEditor
+{
+    public class GridFunctions : UserControl
+    {
+        // This is bound so that focus events are entered when leaving textboxes
+        private void DataGrid_Unloaded(object sender, RoutedEventArgs e)
+        {
+            DataGrid dg = (DataGrid)sender;
+            dg.CommitEdit(DataGridEditingUnit.Cell, true);
+            dg.CommitEdit(DataGridEditingUnit.Row, true);
+        }
+
+        protected void CellDoubleClick(object sender, RoutedEventArgs e)
+        {
+            DataGridCell dataGridCell = null;
+            TextBox textBox = null;
+            dataGridCell = sender as DataGridCell;
+            if (dataGridCell == null) return;
+            Console.WriteLine(dataGridCell.Content);
+            textBox = dataGridCell.Content as TextBox;
+            if (textBox == null) return;
+            Console.WriteLine(textBox);
+            textBox.SelectAll();
+        }
+
+    }
+}

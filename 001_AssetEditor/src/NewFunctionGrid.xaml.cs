@@ -1,0 +1,20 @@
+/*
+ * Code-behind for a grid view whose constructor only loads the XAML, which attaches a double-click
+ * handler to every cell.
+ */
+using Microsoft.WindowsAPICodePack.Dialogs;
+using System.Windows;
+
+namespace AssetEditor
+{
+    /// <summary>
+    /// Interaction logic for NewFunctionGrid.xaml
+    /// </summary>
+    public partial class NewFunctionGrid : GridFunctions
+    {
+        public NewFunctionGrid()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,501 @@
+using System.Collections.Generic;
+using System.IO;
+using System;
+using System.Data;
+using System.Linq.Expressions;
+
+namespace AssetParser
+{
+    public class LazyObjectProperty : SaveObject {
+        public LazyObjectProperty() {
+        }
+        public LazyObjectProperty(ReadFile fileReader, bool needsInit = false) {
+            Asset = fileReader;
+            if (needsInit)
+            {
+                ValueArray = new List<DataObject> { new DataObject<string>() };
+            }
+        }
+        public LazyObjectProperty(CoreItem theObj, BinaryReader reader, ReadFile fileReader, int index, int name, int nIndex, int type, int length, int flag, long offset, bool fromStruct) : base(theObj, fileReader, index, name, nIndex, type, flag, offset) {
+            fileReader.ExtraByte(reader, fromStruct);
+            AddStat(BitConverter.ToString(reader.ReadBytes(16)).Replace("-", string.Empty));
+        }
+
+        public static void Rebuild(List<byte> builder, ReadFile fileReader, SaveObject theData, CoreItem theObj, bool fromStruct)
+        {
+            string hexString = theData.GetValue<string>(0);
+            int numberChars = hexString.Length;
+            byte[] bytes = new byte[numberChars / 2];
+            for (int i = 0; i < numberChars; i += 2)
+                bytes[i / 2] = Convert.ToByte(hexString.Substring(i, 2), 16);
+
+            if (fromStruct)
+            {
+                builder.AddLPN(16, theData.Flag, fromStruct);
+            }
+            builder.AddRange(bytes);
+        }
+    }
+    public class MulticastDelegateProperty : SaveObject {
+        public MulticastDelegateProperty() {
+        }
+        public MulticastDelegateProperty(ReadFile fileReader, bool needsInit = false) {
+            Asset = fileReader;
+            if (needsInit)
+            {
+                ValueArray = new List<DataObject> { new DataObject<int>(), new DataObject<int>(), new DataObject<int>(), new DataObject<int>() };
+            }
+        }
+        public MulticastDelegateProperty(CoreItem theObj, BinaryReader reader, ReadFile fileReader, int index, int name, int nIndex, int type, int length, int flag, long offset, bool fromStruct) : base(theObj, fileReader, index, name, nIndex, type, flag, offset) {
+            fileReader.ExtraByte(reader, fromStruct);
+            int part2 = reader.ReadInt32();
+            int part3 = reader.ReadInt32();
+            AddStat(reader.ReadInt32());
+            AddStat(part3);
+            AddStat(part2);
+            AddStat(reader.ReadInt32());
+        }
+
+        public static void Rebuild(List<byte> builder, ReadFile fileReader, SaveObject theData, CoreItem theObj, bool fromStruct)
+        {
+            if (fromStruct)
+            {
+                builder.AddLPN(16, theData.Flag, fromStruct);
+            }
+            builder.AddBits(theData.GetValue<int>(2));
+            builder.AddBits(theData.GetValue<int>(1));
+            builder.AddBits(theData.GetValue<int>(0));
+            builder.AddBits(theData.GetValue<int>(3));
+        }
+
+    }
+    public class MulticastSparseDelegateProperty : SaveObject {
+        public MulticastSparseDelegateProperty() {
+        }
+        public MulticastSparseDelegateProperty(ReadFile fileReader, bool needsInit = false) {
+            Asset = fileReader;
+            if (needsInit)
+            {
+                ValueArray = new List<DataObject> { new DataObject<int>(), new DataObject<int>(), new DataObject<int>(), new DataObject<int>() };
+            }
+        }
+        public MulticastSparseDelegateProperty(CoreItem theObj, BinaryReader reader, ReadFile fileReader, int index, int name, int nIndex, int type, int length, int flag, long offset, bool fromStruct) : base(theObj, fileReader, index, name, nIndex, type, flag, offset) {
+            fileReader.ExtraByte(reader, fromStruct);
+            int part2 = reader.ReadInt32();
+            int part3 = reader.ReadInt32();
+            AddStat(reader.ReadInt32());
+            AddStat(part3);
+            AddStat(part2);
+            AddStat(reader.ReadInt32());
+        }
+
+        public static void Rebuild(List<byte> builder, ReadFile fileReader, SaveObject theData, CoreItem theObj, bool fromStruct)
+        {
+            if (fromStruct)
+            {
+                builder.AddLPN(16, theData.Flag, fromStruct);
+            }
+            builder.AddBits(theData.GetValue<int>(2));
+            builder.AddBits(theData.GetValue<int>(1));
+            builder.AddBits(theData.GetValue<int>(0));
+            builder.AddBits(theData.GetValue<int>(3));
+        }
+    }
+    public class NameProperty : SaveObject {
+        public NameProperty() {
+        }
+        public NameProperty(ReadFile fileReader, bool needsInit = false) {
+            Asset = fileReader;
+            if (needsInit)
+            {
+                ValueArray = new List<DataObject> { new HeaderDataObject(), new DataObject<int>() };
+            }
+        }
+        public NameProperty(CoreItem theObj, BinaryReader reader, ReadFile fileReader, int index, int name, int nIndex, int type, int length, int flag, long offset, bool fromStruct) : base(theObj, fileReader, index, name, nIndex, type, flag, offset) {
+            fileReader.ExtraByte(reader, fromStruct);
+            AddHStat(reader.ReadInt32());
+            AddStat(reader.ReadInt32());
+        }
+
+        public static void Rebuild(List<byte> builder, ReadFile fileReader, SaveObject theData, CoreItem theObj, bool fromStruct)
+        {
+            if (fromStruct)
+            {
+                builder.AddLPN(8, theData.Flag, fromStruct);
+            }
+            builder.AddBits(theData.GetValue(0));
+            builder.AddBits(theData.GetValue<int>(1));
+        }
+
+    }
+    public class ObjectProperty : SaveObject {
+        public ObjectProperty() {
+        }
+        public ObjectProperty(ReadFile fileReader, bool needsInit = false) {
+            Asset = fileReader;
+            if (needsInit)
+            {
+                ValueArray = new List<DataObject> { new LinkDataObject() };
+            }
+        }
+        public ObjectProperty(CoreItem theObj, BinaryReader reader, ReadFile fileReader, int index, int name, int nIndex, int type, int length, int flag, long offset, bool fromStruct) : base(theObj, fileReader, index, name, nIndex, type, flag, offset) {
+            fileReader.ExtraByte(reader, fromStruct);
+            AddLStat(reader.ReadInt32());
+        }
+
+        public static void Rebuild(List<byte> builder, ReadFile fileReader, SaveObject theData, CoreItem theObj, bool fromStruct)
+        {
+            if (fromStruct)
+            {
+                builder.AddLPN(4, theData.Flag, fromStruct);
+            }
+            builder.AddBits(theData.GetValue(0));
+        }
+    }
+
+    public class SoftObjectProperty : SaveObject
+    {
+        public SoftObjectProperty()
+        {
+        }
+
+        public SoftObjectProperty(ReadFile fileReader, bool needsInit = false)
+        {
+            Asset = fileReader;
+            if (needsInit)
+            {
+                ValueArray = new List<DataObject> { new DataObject<int>(), new DataObject<int>(), new DataObject<int>() };
+            }
+        }
+
+        public SoftObjectProperty(CoreItem theObj, BinaryReader reader, ReadFile fileReader, int index, int name, int nIndex, int type, int length, int flag, long offset, bool fromStruct) : base(theObj, fileReader, index, name, nIndex, type, flag, offset)
+        {
+            if (fromStruct)
+            {
+                reader.ReadByte();
+            }
+            AddHStat(reader.ReadInt32());
+            AddStat(reader.ReadInt32());
+            AddStat(reader.ReadInt32());
+        }
+
+        public static void Rebuild(List<byte> builder, ReadFile fileReader, SaveObject theData, CoreItem theObj, bool fromStruct)
+        {
+            if (fromStruct)
+            {
+                builder.AddLPN(12, theData.Flag, fromStruct);
+            }
+            builder.AddBits(theData.GetValue(0));
+            builder.AddBits(theData.GetValue<int>(1));
+            builder.AddBits(theData.GetValue<int>(2));
+        }
+
+    }
+
+
+    public class StrProperty : SaveObject {
+        public StrProperty() {
+        }
+        public StrProperty(ReadFile fileReader, bool needsInit = false) {
+            Asset = fileReader;
+            if (needsInit)
+            {
+                ValueArray = new List<DataObject> { new DataObject<string>() };
+            }
+        }
+        public StrProperty(CoreItem theObj, BinaryReader reader, ReadFile fileReader, int index, int name, int nIndex, int type, int length, int flag, long offset, bool fromStruct) : base(theObj, fileReader, index, name, nIndex, type, flag, offset) {
+            fileReader.ExtraByte(reader, fromStruct);
+            AddStat(reader.ReadLengthPrefixedString());
+        }
+
+        public static void Rebuild(List<byte> builder, ReadFile fileReader, SaveObject theData, CoreItem theObj, bool fromStruct)
+        {
+            if (fromStruct)
+            {
+                builder.AddLPS(theData.GetValue<string>(0), theData.Flag, fromStruct);
+            }
+            else
+            {
+                builder.AddString(theData.GetValue<string>(0));
+            }
+        }
+    }
+    public class TextProperty : SaveObject {
+        private int check;
+        private byte check2;
+        private byte[] skip;
+        public TextProperty() {
+        }
+        public TextProperty(ReadFile fileReader, bool needsInit = false) {
+            Asset = fileReader;
+            if (needsInit)
+            {
+                ValueArray = new List<DataObject> { new DataObject<string>(), new DataObject<string>(), new DataObject<string>() };
+            }
+        }
+        public TextProperty(CoreItem theObj, BinaryReader reader, ReadFile fileReader, int index, int name, int nIndex, int type, int length, int flag, long offset, bool fromStruct) : base(theObj, fileReader, index, name, nIndex, type, flag, offset) {
+            if (!fromStruct)
+            {
+                Tag = reader.ReadInt32();
+                reader.ReadByte();
+                string test = reader.ReadLengthPrefixedString();
+                string test2 = reader.ReadLengthPrefixedString();
+                AddStat(reader.ReadLengthPrefixedString());
+                AddStat(test);
+                AddStat(test2);
+            }
+            else
+            {
+                Console.WriteLine("a " + reader.BaseStream.Position);
+                fileReader.ExtraByte(reader, fromStruct);
+                check = reader.ReadInt32();
+                check2 = reader.ReadByte();
+                if (check2 == 255)
+                {
+                    if(ReadFile.Version > 421)
+                    {
+                        var count = reader.ReadInt32();
+                        for (var i = 0; i < count; i++)
+                        {
+                            AddStat(reader.ReadLengthPrefixedString());
+                        }
+                    }
+                    else
+                    {
+                        AddStat("");
+                        AddStat("");
+                        AddStat("");
+                    }
+                } else if (check2 == 11)
+                {
+                    var number = reader.ReadInt32();
+                    reader.ReadBytes(4);
+                    AddStat(reader.ReadLengthPrefixedString());
+                    AddStat(number);
+                }
+                else if (check2 == 4)
+                {
+                    skip = reader.ReadBytes(length - 5);
+                }
+                else
+                {
+                    string test3 = reader.ReadLengthPrefixedString();
+                    string test4 = reader.ReadLengthPrefixedString();
+                    string test5 = reader.ReadLengthPrefixedString();
+                    AddStat(test5);
+                    AddStat(test3);
+                    AddStat(test4);
+                }
+                
+                Tag = check;
+            }
+ 
+        }
+
+        public static void Construct(List<byte> builder, SaveObject item)
+        {
+            int check = 0;
+            TextProperty store = item as TextProperty;
+            if (store != null)
+                check = store.check2;
+
+            string a = item.GetValue<string>(0);
+            string b = item.GetValue<string>(1);
+            string c = item.GetValue<string>(2);
+            string d = item.GetValue<string>(3);
+
+            
+            if ((check == 255 && ReadFile.Version > 421) || (String.IsNullOrWhiteSpace(a)))
+            {
+                var head = new List<byte>();
+                var items = new List<byte>();
+                head.AddBits(item.Flag);
+                head.ExtraByte(true);
+                head.AddBits(item.Tag);
+                head.Add(255);
+                if (ReadFile.Version > 421)
+                {
+                    head.AddBits(item.ValueArray.Count);
+                    for (var i = 0; i < item.ValueArray.Count; i++)
+                    {
+                        items.AddRange(Tools.StringToByte(item.GetValue<string>(i)));
+                    }
+                }
+                builder.AddBits((ReadFile.Version > 421) ? (9 + items.Count) : 5);
+                builder.AddRange(head);
+                builder.AddRange(items);
+                return;
+            }
+            else if (check == 4)
+            {
+                builder.AddBits(store.skip.Length + 5);
+                builder.AddRange(new byte[5]);
+                builder.AddBits(store.check);
+                builder.Add(store.check2);
+                builder.AddRange(store.skip);
+                return;
+            }
+            else if (check == 11)
+            {
+                builder.AddBits(a.Length + 18);
+                builder.AddRange(new byte[9]);
+                builder.Add(11);
+                builder.AddBits(item.GetValue<int>(1));
+                builder.AddRange(new byte[4]);
+                builder.AddRange(Tools.StringToByte(item.GetValue<string>(0)));
+                return;
+            }
+            else if (d != null)
+            {
+                builder.AddBits(a.Length + 18);
+                builder.AddRange(new byte[9]);
+                builder.Add(11);
+                builder.AddBits(d);
+                builder.AddRange(new byte[4]);
+                builder.AddRange(Tools.StringToByte(a));
+                return;
+            }
+            var theData = new List<byte>();
+
+            theData.AddBits(item.Tag);
+            theData.Add(0);
+            theData.AddRange(Tools.StringToByte(b));
+            theData.AddRange(Tools.StringToByte(c));
+
+            if (a == null)
+            {
+                theData.AddBits(1);
+                theData.Add(0); 
+            }
+            else if (Tools.ContainsUnicodeCharacter(a))
+            {
+                theData.AddBits(-a.Length-1);
+                theData.AddRange(System.Text.Encoding.Unicode.GetBytes(a));
+                theData.Add(0);
+                theData.Add(0);
+
+            }
+            else
+            {
+                theData.AddBits(a.Length + 1);
+                theData.AddRange(System.Text.Encoding.ASCII.GetBytes(a));
+                theData.Add(0);
+            }
+
+            builder.AddBits(theData.Count);
+            builder.AddBits(item.Flag);
+            builder.ExtraByte(true);
+            builder.AddRange(theData);
+        }
+
+
+
+        public static void Rebuild(List<byte> builder, ReadFile fileReader, SaveObject theData, CoreItem theObj, bool fromStruct)
+        {
+            if (fromStruct)
+            {
+                var theData2 = new List<byte>();
+                Construct(theData2, theData);
+                builder.AddRange(theData2);
+
+            }
+            else
+            {
+                var source = theData.GetValue<string>(0);
+                var a = theData.GetValue<string>(1);
+                var b = theData.GetValue<string>(2);
+
+                builder.AddBits(theData.Tag);
+                builder.Add(0);
+                if (a.Length > 0)
+                {
+                    builder.AddBits(a.Length + 1);
+                    builder.AddRange(System.Text.Encoding.ASCII.GetBytes(a));
+                    builder.Add(0);
+                }
+                else
+                {
+                    builder.AddRange(new byte[4]);
+                }
+                builder.AddBits(b.Length + 1);
+                builder.AddRange(System.Text.Encoding.ASCII.GetBytes(b));
+                builder.Add(0);
+                builder.AddBits(source.Length + 1);
+                builder.AddRange(System.Text.Encoding.ASCII.GetBytes(source));
+                builder.Add(0);
+            }
+        }
+    }
+    public class UInt16Property : SaveObject {
+        public UInt16Property() {
+        }
+        public UInt16Property(ReadFile fileReader, bool needsInit = false) {
+            Asset = fileReader;
+            if (needsInit)
+            {
+                ValueArray = new List<DataObject> { new DataObject<UInt16>() };
+            }
+        }
+        public UInt16Property(CoreItem theObj, BinaryReader reader, ReadFile fileReader, int index, int name, int nIndex, int type, int length, int flag, long offset, bool fromStruct) : base(theObj, fileReader, index, name, nIndex, type, flag, offset) {
+            fileReader.ExtraByte(reader, fromStruct);
+            AddStat(reader.ReadUInt16());
+        }
+
+        public static void Rebuild(List<byte> builder, ReadFile fileReader, SaveObject theData, CoreItem theObj, bool fromStruct)
+        {
+            if (fromStruct)
+            {
+                builder.AddLPN(4, theData.Flag, fromStruct);
+            }
+            builder.AddBits(theData.GetValue<UInt16>(0));
+        }
+    }
+    public class UInt32Property : SaveObject {
+        public UInt32Property() {
+        }
+        public UInt32Property(ReadFile fileReader, bool needsInit = false) {
+            Asset = fileReader;
+            if (needsInit)
+            {
+                ValueArray = new List<DataObject> { new DataObject<UInt32>() };
+            }
+        }
+        public UInt32Property(CoreItem theObj, BinaryReader reader, ReadFile fileReader, int index, int name, int nIndex, int type, int length, int flag, long offset, bool fromStruct) : base(theObj, fileReader, index, name, nIndex, type, flag, offset) {
+            fileReader.ExtraByte(reader, fromStruct);
+            AddStat(reader.ReadUInt32());
+        }
+
+        public static void Rebuild(List<byte> builder, ReadFile fileReader, SaveObject theData, CoreItem theObj, bool fromStruct)
+        {
+            if (fromStruct)
+            {
+                builder.AddLPN(4, theData.Flag, fromStruct);
+            }
+            builder.AddBits(theData.GetValue<UInt32>(0));
+        }
+    }
+    public class UInt64Property : SaveObject {
+        public UInt64Property() {
+        }
+        public UInt64Property(ReadFile fileReader, bool needsInit = false) {
+            Asset = fileReader;
+            if (needsInit)
+            {
+                ValueArray = new List<DataObject> { new DataObject<UInt64>() };
+            }
+        }
+        public UInt64Property(CoreItem theObj, BinaryReader reader, ReadFile fileReader, int index, int name, int nIndex, int type, int length, int flag, long offset, bool fromStruct) : base(theObj, fileReader, index, name, nIndex, type, flag, offset) {
+            fileReader.ExtraByte(reader, fromStruct);
+            AddStat(reader.ReadUInt64());
+        }
+
+        public static void Rebuild(List<byte> builder, ReadFile fileReader, SaveObject theData, CoreItem theObj, bool fromStruct)
+        {
+            if (fromStruct)
+            {
+                builder.AddLPN(8, theData.Flag, fromStruct);
+            }
+            builder.AddBits(theData.GetValue<UInt64>(0));
+        }
+    }
+}

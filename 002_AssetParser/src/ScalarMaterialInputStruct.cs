@@ -1,0 +1,25 @@
+using System.Collections.Generic;
+using System.IO;
+
+namespace AssetParser
+{
+    public class ScalarMaterialInputStruct : SaveObject
+    {
+        public ScalarMaterialInputStruct() { }
+
+        // ISerializedObject Constructor
+        public ScalarMaterialInputStruct(CoreItem theObj, ReadFile fileReader, BinaryReader reader, int index, int type) : base(theObj, fileReader, index, type)
+        {
+            AddStat<string>(System.BitConverter.ToString(reader.ReadBytes(44)));
+        }
+
+        public static void Rebuild(List<byte> builder, SaveObject theData, CoreItem theObj)
+        {
+            var theInts = theData.GetValue<string>(0).Split('-');
+            for (var i=0; i<theInts.Length; i++)
+            {
+                builder.Add(System.Convert.ToByte(theInts[i], 16));
+            }
+        }
+    }
+}

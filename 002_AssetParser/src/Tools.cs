@@ -1,0 +1,270 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Xml.Serialization;
+using System.Diagnostics;
+namespace AssetParser
+{
+    public static class Tools {
+        public static string NormalizeWhiteSpaceForLoop(string input)
+        {
+            int len = input.Length, index = 0, i = 0;
+            var src = input.ToCharArray();
+            bool skip = false;
+            for (; i < len; i++)
+            {
+                var ch = src[i];
+                switch (ch)
+                {
+                    case '\u0009':
+                    case '\u000A':
+                    case '\u000B':
+                    case '\u000C':
+                    case '\u000D':
+                    case '\u0020':
+                    case '\u0085':
+                    case '\u00A0':
+                    case '\u1680':
+                    case '\u2000':
+                    case '\u2001':
+                    case '\u2002':
+                    case '\u2003':
+                    case '\u2004':
+                    case '\u2005':
+                    case '\u2006':
+                    case '\u2007':
+                    case '\u2008':
+                    case '\u2009':
+                    case '\u200A':
+                    case '\u2028':
+                    case '\u2029':
+                    case '\u202F':
+                    case '\u205F':
+                    case '\u3000':
+                        if (skip) continue;
+                        src[index++] = ch;
+                        skip = true;
+                        continue;
+                }
+                skip = false;
+                src[index++] = ch;
+            }
+            return new string(src, 0, index);
+        }
+        public static int Expect(this BinaryReader reader, int expected) {
+            var current = reader.ReadInt32();
+
+            return current;
+        }
+        public static void CheckLocation(this BinaryReader reader, int expected) {
+            var current = (int)reader.BaseStream.Position;
+        }
+        public static void Expect(long address, int expected) { return; }
+        public static void Blank(this BinaryReader reader, int range)
+        {
+            for (int i = 0; i < range; i++) { reader.ReadByte(); }
+        }
+        public static void Alert<T>(T check)
+        {
+            Trace.WriteLine(Convert.ToString(check));
+        }
+        public static void Info<T>(T check)
+        {
+            Trace.WriteLine(Convert.ToString(check));
+        }
+        [Conditional("DEBUG")]
+        public static void Debug<T>(T check)
+        {
+            Trace.WriteLine(Convert.ToString(check));
+        }
+        private static readonly long NegativeZeroBits = BitConverter.DoubleToInt64Bits(-0.0);
+        public static string CheckForNegZero(double aNum)
+        {
+            var num = BitConverter.DoubleToInt64Bits(aNum);
+            if (num == NegativeZeroBits)
+            {
+                return "-0";
+            }
+            return aNum.ToString("R");
+        }
+        public static byte[] RevertNegZero(string aNum) {
+            if (aNum == "-0")
+            {
+                return new byte[] { 0, 0, 0, 0x80 };
+            }
+            return BitConverter.GetBytes(Convert.ToSingle(aNum));
+        }
+        public static bool ContainsUnicodeCharacter(string input)
+        {
+            return input.Any(c => c > 127);
+        }
+        public static uint Adler32(byte[] str)
+        {
+            uint adler = 1, s2 = 0;
+            foreach (byte stringChar in str)
+            {
+                adler = (adler + stringChar) % 65521;
+                s2 = (s2 + adler) % 65521;
+            }
+            return s2 << 16 | adler;
+        }
+        public static byte[] StringToByte(string word)
+        {
+            if (string.IsNullOrEmpty(word)) { return new byte[4]; }
+            int charCount = word.Length;
+            byte[] convert, index, length;
+            if (ContainsUnicodeCharacter(word))
+            {
+                convert = new byte[charCount * 2 + 6];
+                length = BitConverter.GetBytes((-charCount) - 1);
+                index = System.Text.Encoding.Unicode.GetBytes(word);
+            }
+            else
+            {
+                convert = new byte[charCount + 5];
+                length = BitConverter.GetBytes(charCount + 1);
+                index = System.Text.Encoding.ASCII.GetBytes(word);
+            }
+            Buffer.BlockCopy(length, 0, convert, 0, 4);
+            Buffer.BlockCopy(index, 0, convert, 4, index.Length);
+            return convert;
+        }
+        public static byte[] HexToByte(string Value)
+        {
+            int NumberChars = Value.Length;
+            byte[] bytes = new byte[NumberChars / 2];
+            for (int i = 0; i < NumberChars; i += 2)
+            {
+                bytes[i / 2] = Convert.ToByte(Value.Substring(i, 2), 16);
+            }
+            return bytes;
+        }
+        public static System.Type CheckType(string theClass) {
+            System.Type theType = System.Type.GetType("AssetParser." + theClass);
+            if (theType == null) throw new Exception("Type " + theClass + " does not exist.\n");
+            return theType;
+        }
+        public static object ClassCreate(string theClass, object[] paramaters)
+        {
+            return Activator.CreateInstance(CheckType(theClass),paramaters);
+        }
+        public static object ClassInvoke(string theClass, string methodName, object[] paramaters)
+        {
+            MethodInfo theInfo = CheckType(theClass).GetMethod(methodName);
+            if (theInfo == null) throw new Exception("Method " + methodName + " does not exist on class " + theClass + ".");
+            else
+            {       try {return theInfo.Invoke(null, paramaters);}
+                    catch (Exception e) { 
+                    
+                    string param = ""; if (paramaters != null)
+                    {
+                        for (int i = 0; i < paramaters.Length; i++)
+                        {
+                            param += paramaters[i]?.ToString() + "\n";
+                        }
+                    }
+                    Alert("Method Missing?\n" + e);
+                    throw e; }
+            }
+        }
+        private static XmlSerializer CreateCustomSerializer()
+        {
+            XmlAttributes awesomeOverrides = new XmlAttributes();
+            awesomeOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(ArrayProperty)));
+            awesomeOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(DataTable)));
+            awesomeOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(GameplayTagContainerStruct)));
+            awesomeOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(MapProperty)));
+            awesomeOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(SetProperty)));
+            awesomeOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(StructProperty)));
+            awesomeOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(UserDefinedEnum)));
+            awesomeOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(CoreItem)));
+
+            XmlAttributes statOverrides = new XmlAttributes();
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(AssetObjectProperty)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(BoolProperty)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(ByteProperty)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(EnumProperty)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(FloatProperty)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(Int16Property)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(Int64Property)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(IntProperty)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(MulticastDelegateProperty)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(NameProperty)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(ObjectProperty)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(SoftObjectProperty)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(StrProperty)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(TextProperty)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(UInt32Property)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(UInt64Property)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(BoxStruct)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(ColorMaterialInputStruct)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(ColorStruct)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(DateTimeStruct)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(ExpressionInputStruct)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(GuidStruct)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(IntPointStruct)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(ItemsBitArrayStruct)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(LinearColorStruct)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(PointerToUberGraphFrameStruct)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(QuatStruct)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(RichCurveKeyStruct)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(RotatorStruct)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(ScalarMaterialInputStruct)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(Vector2DStruct)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(Vector4Struct)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(VectorMaterialInputStruct)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(VectorStruct)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(SaveObject)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(UpdateClass)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(LinkDataObject)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(ConstDataObject)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(HeaderDataObject)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(DataObject<string>)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(DataObject<byte>)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(DataObject<short>)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(DataObject<int>)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(DataObject<long>)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(DataObject<float>)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(DataObject<double>)));
+            statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(DataObject)));
+            
+
+            XmlAttributeOverrides overrides = new XmlAttributeOverrides();
+            overrides.Add(typeof(CoreItem), "TheSubs", awesomeOverrides);
+            overrides.Add(typeof(CoreItem), "TheStats", statOverrides);
+            return new XmlSerializer(typeof(CoreItem), overrides);
+        }
+        public static void SerialiseObject(object theObject, string fileName)
+        { 
+            var serializer = CreateCustomSerializer();
+            TextWriter writer = new StreamWriter(fileName);
+            serializer.Serialize(writer, theObject);
+            writer.Close();
+        }
+        public static CoreItem DeserialiseObject(string fileName)
+        {
+            try
+            {
+                var serializer = CreateCustomSerializer();
+                TextReader reader = new StreamReader(fileName);
+                CoreItem deserializedItem = (CoreItem)serializer.Deserialize(reader);
+                reader.Close();
+                return deserializedItem;
+            }
+            catch
+            {
+                return null;
+            }
+        }
+        public static byte[] StringToHex(string tx)
+        {
+            return Enumerable.Range(0, tx.Length / 2).Select(y => 
+            { var c = tx[y * 2];
+              var j = tx[y * 2 + 1];
+              return (byte)(((c < 'A' ? c - '0' : c - 'A' + 10) << 4) + (j < 'A' ? j - '0' : j - 'A' + 10));
+            }).ToArray();
+        }
+
+    }
+}

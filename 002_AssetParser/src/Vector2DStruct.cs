@@ -1,0 +1,23 @@
+using System.Collections.Generic;
+using System.IO;
+
+namespace AssetParser
+{
+    public class Vector2DStruct : SaveObject
+    {
+        public Vector2DStruct() { }
+
+        // ISerializedObject Constructor
+        public Vector2DStruct(CoreItem theObj, ReadFile fileReader, BinaryReader reader, int index, int type) : base(theObj, fileReader, index, type)
+        {
+            AddStat<double>(reader.ReadSingle());
+            AddStat<double>(reader.ReadSingle());
+        }
+
+        public static void Rebuild(List<byte> builder, SaveObject theData, CoreItem theObj)
+        {
+            builder.AddBits((float)theData.GetValue<double>(0));
+            builder.AddBits((float)theData.GetValue<double>(1));
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace AssetParser
+{
+    public class Unreadable : CoreItem
+    {
+        public Unreadable() { }
+    }
+}
