@@ -6,6 +6,247 @@ using System.Linq.Expressions;
 
 namespace AssetParser
 {
+    public class AssetObjectProperty : SaveObject {
+        public AssetObjectProperty() {
+        }
+        public AssetObjectProperty(ReadFile fileReader, bool needsInit = false) {
+            Asset = fileReader;
+            if (needsInit)
+            {
+                ValueArray = new List<DataObject> { new DataObject<string>() };
+            }
+        }
+        public AssetObjectProperty(CoreItem theObj, BinaryReader reader, ReadFile fileReader, int index, int name, int nIndex, int type, int length, int flag, long offset, bool fromStruct) : base(theObj, fileReader, index, name, nIndex, type, flag, offset) {
+            fileReader.ExtraByte(reader, fromStruct);
+            AddStat(reader.ReadLengthPrefixedString());
+        }
+
+        public static void Rebuild(List<byte> builder, ReadFile fileReader, SaveObject theData, CoreItem theObj, bool fromStruct)
+        {
+            if (fromStruct)
+            {
+                builder.AddLPS(theData.GetValue<string>(0), theData.Flag, fromStruct);
+            }
+            else
+            {
+                builder.AddString(theData.GetValue<string>(0));
+            }
+        }
+    }
+    public class BoolProperty : SaveObject {
+        public BoolProperty() {
+        }
+        public BoolProperty(ReadFile fileReader, bool needsInit = false) {
+            Asset = fileReader;
+            if (needsInit)
+            {
+                ValueArray = new List<DataObject> { new DataObject<byte>() };
+            }
+        }
+        // The value is a byte of the tag, before the extra byte; in an array, one byte an element
+        public BoolProperty(CoreItem theObj, BinaryReader reader, ReadFile fileReader, int index, int name, int nIndex, int type, int length, int flag, long offset, bool fromStruct) : base(theObj, fileReader, index, name, nIndex, type, flag, offset) {
+            AddStat(reader.ReadByte());
+            fileReader.ExtraByte(reader, fromStruct);
+        }
+
+        public static void Rebuild(List<byte> builder, ReadFile fileReader, SaveObject theData, CoreItem theObj, bool fromStruct)
+        {
+            if (fromStruct)
+            {
+                builder.AddLPN(0, theData.Flag, false);
+            }
+            builder.Add(theData.GetValue<byte>(0));
+            builder.ExtraByte(fromStruct);
+        }
+    }
+    public class ByteProperty : SaveObject {
+        public ByteProperty() {
+        }
+        public ByteProperty(ReadFile fileReader, bool needsInit = false) {
+            Asset = fileReader;
+            if (needsInit)
+            {
+                ValueArray = new List<DataObject> { new HeaderDataObject(), new DataObject<byte>() };
+            }
+        }
+        // The tag holds the enum name (its number goes to Tag); the value is a byte when that name
+        // is None, else a name. In an array a length of 1 means byte elements.
+        public ByteProperty(CoreItem theObj, BinaryReader reader, ReadFile fileReader, int index, int name, int nIndex, int type, int length, int flag, long offset, bool fromStruct) : base(theObj, fileReader, index, name, nIndex, type, flag, offset) {
+            bool isByte = length == 1;
+            if (fromStruct)
+            {
+                AddHStat(reader.ReadInt32());
+                Tag = reader.ReadInt32();
+                fileReader.ExtraByte(reader, fromStruct);
+                isByte = fileReader.GetHeaderRef(GetValue(0)) == "None";
+            }
+            if (isByte)
+            {
+                AddStat(reader.ReadByte());
+            }
+            else
+            {
+                AddHStat(reader.ReadInt32());
+                AddStat(reader.ReadInt32());
+            }
+        }
+
+        public static void Rebuild(List<byte> builder, ReadFile fileReader, SaveObject theData, CoreItem theObj, bool fromStruct)
+        {
+            int first = fromStruct ? 1 : 0;
+            bool isByte = theData.ValueArray[first] is DataObject<byte>;
+            if (fromStruct)
+            {
+                builder.AddLPN(isByte ? 1 : 8, theData.Flag, false);
+                builder.AddBits(theData.GetValue(0));
+                builder.AddBits(theData.Tag);
+                builder.ExtraByte(fromStruct);
+            }
+            if (isByte)
+            {
+                builder.Add(theData.GetValue<byte>(first));
+            }
+            else
+            {
+                builder.AddBits(theData.GetValue(first));
+                builder.AddBits(theData.GetValue<int>(first + 1));
+            }
+        }
+    }
+    public class EnumProperty : SaveObject {
+        public EnumProperty() {
+        }
+        public EnumProperty(ReadFile fileReader, bool needsInit = false) {
+            Asset = fileReader;
+            if (needsInit)
+            {
+                ValueArray = new List<DataObject> { new HeaderDataObject(), new HeaderDataObject(), new DataObject<int>() };
+            }
+        }
+        // The tag holds the enum name (its number goes to Tag), the value is a name; in an array or
+        // a map just the name
+        public EnumProperty(CoreItem theObj, BinaryReader reader, ReadFile fileReader, int index, int name, int nIndex, int type, int length, int flag, long offset, bool fromStruct) : base(theObj, fileReader, index, name, nIndex, type, flag, offset) {
+            if (fromStruct)
+            {
+                AddHStat(reader.ReadInt32());
+                Tag = reader.ReadInt32();
+                fileReader.ExtraByte(reader, fromStruct);
+            }
+            AddHStat(reader.ReadInt32());
+            AddStat(reader.ReadInt32());
+        }
+
+        public static void Rebuild(List<byte> builder, ReadFile fileReader, SaveObject theData, CoreItem theObj, bool fromStruct)
+        {
+            int first = 0;
+            if (fromStruct)
+            {
+                builder.AddLPN(8, theData.Flag, false);
+                builder.AddBits(theData.GetValue(0));
+                builder.AddBits(theData.Tag);
+                builder.ExtraByte(fromStruct);
+                first = 1;
+            }
+            builder.AddBits(theData.GetValue(first));
+            builder.AddBits(theData.GetValue<int>(first + 1));
+        }
+    }
+    public class FloatProperty : SaveObject {
+        public FloatProperty() {
+        }
+        public FloatProperty(ReadFile fileReader, bool needsInit = false) {
+            Asset = fileReader;
+            if (needsInit)
+            {
+                ValueArray = new List<DataObject> { new DataObject<double>() };
+            }
+        }
+        public FloatProperty(CoreItem theObj, BinaryReader reader, ReadFile fileReader, int index, int name, int nIndex, int type, int length, int flag, long offset, bool fromStruct) : base(theObj, fileReader, index, name, nIndex, type, flag, offset) {
+            fileReader.ExtraByte(reader, fromStruct);
+            AddStat<double>(reader.ReadSingle());
+        }
+
+        public static void Rebuild(List<byte> builder, ReadFile fileReader, SaveObject theData, CoreItem theObj, bool fromStruct)
+        {
+            if (fromStruct)
+            {
+                builder.AddLPN(4, theData.Flag, fromStruct);
+            }
+            builder.AddBits((float)theData.GetValue<double>(0));
+        }
+    }
+    public class Int16Property : SaveObject {
+        public Int16Property() {
+        }
+        public Int16Property(ReadFile fileReader, bool needsInit = false) {
+            Asset = fileReader;
+            if (needsInit)
+            {
+                ValueArray = new List<DataObject> { new DataObject<short>() };
+            }
+        }
+        public Int16Property(CoreItem theObj, BinaryReader reader, ReadFile fileReader, int index, int name, int nIndex, int type, int length, int flag, long offset, bool fromStruct) : base(theObj, fileReader, index, name, nIndex, type, flag, offset) {
+            fileReader.ExtraByte(reader, fromStruct);
+            AddStat(reader.ReadInt16());
+        }
+
+        public static void Rebuild(List<byte> builder, ReadFile fileReader, SaveObject theData, CoreItem theObj, bool fromStruct)
+        {
+            if (fromStruct)
+            {
+                builder.AddLPN(2, theData.Flag, fromStruct);
+            }
+            builder.AddBits(theData.GetValue<short>(0));
+        }
+    }
+    public class Int64Property : SaveObject {
+        public Int64Property() {
+        }
+        public Int64Property(ReadFile fileReader, bool needsInit = false) {
+            Asset = fileReader;
+            if (needsInit)
+            {
+                ValueArray = new List<DataObject> { new DataObject<long>() };
+            }
+        }
+        public Int64Property(CoreItem theObj, BinaryReader reader, ReadFile fileReader, int index, int name, int nIndex, int type, int length, int flag, long offset, bool fromStruct) : base(theObj, fileReader, index, name, nIndex, type, flag, offset) {
+            fileReader.ExtraByte(reader, fromStruct);
+            AddStat(reader.ReadInt64());
+        }
+
+        public static void Rebuild(List<byte> builder, ReadFile fileReader, SaveObject theData, CoreItem theObj, bool fromStruct)
+        {
+            if (fromStruct)
+            {
+                builder.AddLPN(8, theData.Flag, fromStruct);
+            }
+            builder.AddBits(theData.GetValue<long>(0));
+        }
+    }
+    public class IntProperty : SaveObject {
+        public IntProperty() {
+        }
+        public IntProperty(ReadFile fileReader, bool needsInit = false) {
+            Asset = fileReader;
+            if (needsInit)
+            {
+                ValueArray = new List<DataObject> { new DataObject<int>() };
+            }
+        }
+        public IntProperty(CoreItem theObj, BinaryReader reader, ReadFile fileReader, int index, int name, int nIndex, int type, int length, int flag, long offset, bool fromStruct) : base(theObj, fileReader, index, name, nIndex, type, flag, offset) {
+            fileReader.ExtraByte(reader, fromStruct);
+            AddStat(reader.ReadInt32());
+        }
+
+        public static void Rebuild(List<byte> builder, ReadFile fileReader, SaveObject theData, CoreItem theObj, bool fromStruct)
+        {
+            if (fromStruct)
+            {
+                builder.AddLPN(4, theData.Flag, fromStruct);
+            }
+            builder.AddBits(theData.GetValue<int>(0));
+        }
+    }
     public class LazyObjectProperty : SaveObject {
         public LazyObjectProperty() {
         }
@@ -445,7 +686,7 @@ namespace AssetParser
         {
             if (fromStruct)
             {
-                builder.AddLPN(4, theData.Flag, fromStruct);
+                builder.AddLPN(2, theData.Flag, fromStruct);
             }
             builder.AddBits(theData.GetValue<UInt16>(0));
         }

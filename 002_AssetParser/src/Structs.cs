@@ -235,7 +235,7 @@ namespace AssetParser
         public static void Rebuild(List<byte> builder, SaveObject theData, CoreItem theObj)
         {
             builder.AddBits(theData.GetValue<int>(0));
-            builder.AddBits((float)theData.GetValue<float>(1));
+            builder.AddBits((float)theData.GetValue<double>(1));
         }
 
     }

@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Reflection;
 using System.Xml.Serialization;
 using System.Diagnostics;
@@ -57,6 +61,75 @@ namespace AssetParser
 
             return current;
         }
+        public static string ReadLengthPrefixedString(this BinaryReader reader)
+        {
+            int length = reader.ReadInt32();
+            if (length == 0)
+                return string.Empty;
+            if (length > 0)
+                return Encoding.ASCII.GetString(reader.ReadBytes(length)).TrimEnd('\0');
+            return Encoding.Unicode.GetString(reader.ReadBytes(-length * 2)).TrimEnd('\0');
+        }
+        public static string ReadBytePrefixedString(this BinaryReader reader)
+        {
+            return Encoding.ASCII.GetString(reader.ReadBytes(reader.ReadByte()));
+        }
+        public static int ReadInt24(this BinaryReader reader)
+        {
+            var bytes = reader.ReadBytes(3);
+            return bytes[0] | bytes[1] << 8 | bytes[2] << 16;
+        }
+        public static int ReadReverseInt24(this BinaryReader reader)
+        {
+            var bytes = reader.ReadBytes(3);
+            return bytes[0] << 16 | bytes[1] << 8 | bytes[2];
+        }
+        public static int ReadReverseInt16(this BinaryReader reader)
+        {
+            var bytes = reader.ReadBytes(2);
+            return bytes[0] << 8 | bytes[1];
+        }
+        public static void AddBits(this List<byte> builder, int value) { builder.AddRange(BitConverter.GetBytes(value)); }
+        public static void AddBits(this List<byte> builder, long value) { builder.AddRange(BitConverter.GetBytes(value)); }
+        public static void AddBits(this List<byte> builder, short value) { builder.AddRange(BitConverter.GetBytes(value)); }
+        public static void AddBits(this List<byte> builder, ushort value) { builder.AddRange(BitConverter.GetBytes(value)); }
+        public static void AddBits(this List<byte> builder, uint value) { builder.AddRange(BitConverter.GetBytes(value)); }
+        public static void AddBits(this List<byte> builder, ulong value) { builder.AddRange(BitConverter.GetBytes(value)); }
+        public static void AddBits(this List<byte> builder, float value) { builder.AddRange(BitConverter.GetBytes(value)); }
+        public static void AddBits(this List<byte> builder, double value) { builder.AddRange(BitConverter.GetBytes(value)); }
+        public static void AddBits(this List<byte> builder, string value) { builder.AddBits(int.Parse(value, CultureInfo.InvariantCulture)); }
+        public static void AddString(this List<byte> builder, string value)
+        {
+            builder.AddRange(StringToByte(value));
+        }
+        public static void ExtraByte(this List<byte> builder, bool fromStruct)
+        {
+            if (ReadFile.Version > 412 && fromStruct)
+                builder.Add(0);
+        }
+        public static void AddLPN(this List<byte> builder, int size, int flag, bool fromStruct)
+        {
+            builder.AddBits(size);
+            builder.AddBits(flag);
+            builder.ExtraByte(fromStruct);
+        }
+        public static void AddLPS(this List<byte> builder, string value, int flag, bool fromStruct)
+        {
+            var bytes = StringToByte(value);
+            builder.AddLPN(bytes.Length, flag, fromStruct);
+            builder.AddRange(bytes);
+        }
+        public static T Convert<T>(this string value)
+        {
+            return (T)System.Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
+        }
+        public static int FindIndex<T>(this ObservableCollection<T> collection, Predicate<T> match)
+        {
+            for (int i = 0; i < collection.Count; i++)
+                if (match(collection[i]))
+                    return i;
+            return -1;
+        }
         public static void CheckLocation(this BinaryReader reader, int expected) {
             var current = (int)reader.BaseStream.Position;
         }
@@ -67,16 +140,16 @@ namespace AssetParser
         }
         public static void Alert<T>(T check)
         {
-            Trace.WriteLine(Convert.ToString(check));
+            Trace.WriteLine(System.Convert.ToString(check));
         }
         public static void Info<T>(T check)
         {
-            Trace.WriteLine(Convert.ToString(check));
+            Trace.WriteLine(System.Convert.ToString(check));
         }
         [Conditional("DEBUG")]
         public static void Debug<T>(T check)
         {
-            Trace.WriteLine(Convert.ToString(check));
+            Trace.WriteLine(System.Convert.ToString(check));
         }
         private static readonly long NegativeZeroBits = BitConverter.DoubleToInt64Bits(-0.0);
         public static string CheckForNegZero(double aNum)
@@ -93,7 +166,7 @@ namespace AssetParser
             {
                 return new byte[] { 0, 0, 0, 0x80 };
             }
-            return BitConverter.GetBytes(Convert.ToSingle(aNum));
+            return BitConverter.GetBytes(System.Convert.ToSingle(aNum));
         }
         public static bool ContainsUnicodeCharacter(string input)
         {
@@ -130,13 +203,13 @@ namespace AssetParser
             Buffer.BlockCopy(index, 0, convert, 4, index.Length);
             return convert;
         }
-        public static byte[] HexToByte(string Value)
+        public static byte[] HexToByte(this string Value)
         {
             int NumberChars = Value.Length;
             byte[] bytes = new byte[NumberChars / 2];
             for (int i = 0; i < NumberChars; i += 2)
             {
-                bytes[i / 2] = Convert.ToByte(Value.Substring(i, 2), 16);
+                bytes[i / 2] = System.Convert.ToByte(Value.Substring(i, 2), 16);
             }
             return bytes;
         }
@@ -145,11 +218,11 @@ namespace AssetParser
             if (theType == null) throw new Exception("Type " + theClass + " does not exist.\n");
             return theType;
         }
-        public static object ClassCreate(string theClass, object[] paramaters)
+        public static object ClassCreate(string theClass, params object[] paramaters)
         {
             return Activator.CreateInstance(CheckType(theClass),paramaters);
         }
-        public static object ClassInvoke(string theClass, string methodName, object[] paramaters)
+        public static object ClassInvoke(string theClass, string methodName, params object[] paramaters)
         {
             MethodInfo theInfo = CheckType(theClass).GetMethod(methodName);
             if (theInfo == null) throw new Exception("Method " + methodName + " does not exist on class " + theClass + ".");
@@ -177,6 +250,9 @@ namespace AssetParser
             awesomeOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(MapProperty)));
             awesomeOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(SetProperty)));
             awesomeOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(StructProperty)));
+            awesomeOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(FunctionItem)));
+            awesomeOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(MemberProperty)));
+            awesomeOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(ClassProperty)));
             awesomeOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(UserDefinedEnum)));
             awesomeOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(CoreItem)));
 
