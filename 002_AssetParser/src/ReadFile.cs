@@ -352,7 +352,7 @@ namespace AssetParser
                     Console.WriteLine("Got here");
 
                     var start = size9 + size10;
-                    for (int i = 0; i < ContentArray.Count; i++)
+                    for (int i = 0; i < shaders.Count; i++)
                     {
                         ContentArray[shaders[i]].Start = start;
                         ContentArray[shaders[i]].GetData(this, reader);
