@@ -61,7 +61,7 @@ namespace AssetParser
         public bool isTerminated { get; set; }
         public bool Trail { get; set; }
 
-        public void UpdateRefs(ReadFile fileReader)
+        public virtual void UpdateRefs(ReadFile fileReader)
         {
             Asset = fileReader;
             NameString = ImportName;

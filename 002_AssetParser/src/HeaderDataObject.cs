@@ -47,7 +47,8 @@ namespace AssetParser
 		public override void ImportString(string newValue)
 		{
 			// Text that parses as an integer is stored unchanged, and anything else is looked up
-			// as a header name.
+			// as a header name; the text is kept for UpdateRef.
+			exportstring = newValue;
 			if (int.TryParse(newValue, out int result))
 			{
 				Value = result;

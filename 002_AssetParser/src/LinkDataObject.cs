@@ -48,14 +48,15 @@ namespace AssetParser
 
 		public override void ImportString(string newValue)
 		{
-			// A numeric string is taken as the value directly, and anything else becomes a header
-			// index.
+			// A numeric string is taken as the value directly, and anything else is a name, kept
+			// for UpdateRef and resolved as UpdateRef does.
 			if (int.TryParse(newValue, out int result))
 			{
 				Value = result;
 				return;
 			}
-			this.Value = Asset.GetHeaderIndex(newValue, true);
+			exportstring = newValue;
+			this.Value = Asset.GetLinkFromHeaderIndex(Asset.GetHeaderIndex(newValue, true));
 		}
 
 		public override string ToString()

@@ -8,6 +8,20 @@ namespace AssetParser
     {
         private int mKey;
         private int mValue;
+        private string importKey;
+        private string importValue;
+
+        // The key and value types as words, so that an exported map keeps them
+        public string KeyType
+        {
+            get { return Asset.GetHeaderRef(mKey); }
+            set { if (Asset == null) importKey = value; else mKey = Asset.GetHeaderIndex(value); }
+        }
+        public string ValueType
+        {
+            get { return Asset.GetHeaderRef(mValue); }
+            set { if (Asset == null) importValue = value; else mValue = Asset.GetHeaderIndex(value); }
+        }
 
         public MapProperty() { }
 
@@ -27,6 +41,8 @@ namespace AssetParser
         // For Map Arrays
         public MapProperty(int mKey, int mValue, BinaryReader reader, ReadFile fileReader, int x, int name, int length, int type) : base(fileReader, x, name, type)
         {
+            this.mKey = mKey;
+            this.mValue = mValue;
             if (reader.ReadInt32() != 0)
             {
                 reader.BaseStream.Position -= 4; // This is for property names at the start of the set
@@ -67,6 +83,13 @@ namespace AssetParser
             
             new SaveObject(theObj, fileReader, index, name, nIndex, type, flag, reader.BaseStream.Position);
             theObj.TheSubs.Add(new MapProperty(index, reader, fileReader, length, name, type, totalArrayItems));
+        }
+
+        public override void UpdateRefs(ReadFile fileReader)
+        {
+            base.UpdateRefs(fileReader);
+            KeyType = importKey;
+            ValueType = importValue;
         }
 
         // Rebuilding
