@@ -13,7 +13,6 @@ using System.Windows;
 using System.Windows.Media.TextFormatting;
 using System.Xml.Serialization;
 using Microsoft.Win32;
-using Microsoft.WindowsAPICodePack.Shell;
 using System.Reflection;
 
 namespace AssetEditor

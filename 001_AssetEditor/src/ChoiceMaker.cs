@@ -48,7 +48,7 @@ namespace AssetEditor
             else if (testCase is ObservableCollection<LinkedClass> casted3) { some = new LinkedGrid(); some.DataContext = new GenericGrid<LinkedClass>(casted3); }
             else if (testCase is ObservableCollection<int[]> casted4) { some = new ReferenceGrid(); some.DataContext = new GenericGrid<int[]>(casted4); }
             else if (testCase is ObservableCollection<ContentObject> casted) { some = new MemberGrid(); some.DataContext = new GenericGrid<ContentObject>(casted); }
-            else if (testCase is FunctionItem casted5) { some = new FunctionGrid(); some.DataContext = new GenericGrid<UpdateClass>(casted5); }
+            else if (testCase is FunctionItem casted5) { some = new NewFunctionGrid(); some.DataContext = new GenericGrid<UpdateClass>(casted5); }
             else if (testCase is MemberProperty casted6) { some = new PropertyGrid(); some.DataContext = new GenericGrid<UpdateClass>(casted6); }
             else if (testCase is TableStruct casted7) { some = new PropertyGrid(); some.DataContext = new GenericGrid<UpdateClass>(casted7); }
             else if (testCase is ClassProperty casted8) { some = new ClassGrid(); some.DataContext = new GenericGrid<UpdateClass>(casted8); }

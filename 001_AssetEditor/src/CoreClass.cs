@@ -11,7 +11,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls;
 using Microsoft.WindowsAPICodePack.Dialogs;
-using Microsoft.WindowsAPICodePack.Shell;
 
 namespace AssetEditor
 {
@@ -60,7 +59,7 @@ namespace AssetEditor
         public Visibility isgoodsave = Visibility.Collapsed; //When visible, saving asks for confirmation first
         private bool hasLoaded => LoadedAssets.Count > 0;
         public Visibility isGoodSave { get => isgoodsave; set { isgoodsave = value; OnPropertyChanged("isGoodSave"); } }
-        public Visibility isVersionSet => !string.IsNullOrWhiteSpace(Properties.Settings.Default.Version.ToString()) ? Visibility.Collapsed : Visibility.Visible; //Controls if the version menu shows up or not
+        public Visibility isVersionSet => Properties.Settings.Default.Version == 0 ? Visibility.Visible : Visibility.Collapsed; //Shows the version menu while no version has been set
 
         //The visible grid
         public UserControl ShownGrid

@@ -9,7 +9,7 @@ namespace AssetEditor
     public class GridFunctions : UserControl
     {
         // This is bound so that focus events are entered when leaving textboxes
-        private void DataGrid_Unloaded(object sender, RoutedEventArgs e)
+        protected void DataGrid_Unloaded(object sender, RoutedEventArgs e)
         {
             DataGrid dg = (DataGrid)sender;
             dg.CommitEdit(DataGridEditingUnit.Cell, true);

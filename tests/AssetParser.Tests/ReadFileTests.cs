@@ -91,7 +91,7 @@ namespace AssetParser.Tests
             var uexpPath = Path.ChangeExtension(path, ".uexp");
             var beforeUexp = uexp ? File.ReadAllBytes(uexpPath) : null;
 
-            new ReadFile(path).SaveFile(path);
+            (uexp ? new ReadFile(path) : new ReadFile(File.OpenRead(path))).SaveFile(path);
 
             Assert.Equal(before, File.ReadAllBytes(path));
             if (uexp)
