@@ -1,0 +1,13 @@
+namespace AssetEditor
+{
+    /// <summary>
+    /// Interaction logic for NoDataGrid.xaml
+    /// </summary>
+    public partial class NoDataGrid : GridFunctions
+    {
+        public NoDataGrid()
+        {
+            InitializeComponent();
+        }
+    }
+}
