@@ -41,6 +41,12 @@ namespace AssetParser.Tests
             return -Imports.Count;
         }
 
+        // A row's values as their text
+        public static string Values(SaveObject row)
+        {
+            return string.Join(",", row.ValueArray.Select(x => x.ToString()));
+        }
+
         public static byte[] Int(int value) { return BitConverter.GetBytes(value); }
 
         public static byte[] Join(params byte[][] parts) { return parts.SelectMany(x => x).ToArray(); }

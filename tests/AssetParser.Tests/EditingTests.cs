@@ -44,10 +44,6 @@ namespace AssetParser.Tests
             return item.TheStats.Cast<SaveObject>().Single(x => x.PropertyName == name);
         }
 
-        private static string Values(SaveObject row)
-        {
-            return string.Join(",", row.ValueArray.Select(x => x.ToString()));
-        }
 
         // A sub's rows (name=values) and, in brackets, its subs
         private static string Dump(CoreItem item)

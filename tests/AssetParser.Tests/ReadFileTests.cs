@@ -14,10 +14,6 @@ namespace AssetParser.Tests
             ReadFile.Version = 418;
         }
 
-        private static string Values(SaveObject row)
-        {
-            return string.Join(",", row.ValueArray.Select(x => x.ToString()));
-        }
 
         // One export holding a property of each plain type, a Str, a Name, an Object, a Text, a Vector and an int array
         private static AssetWriter EveryType(bool uexp)
