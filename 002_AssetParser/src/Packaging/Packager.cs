@@ -119,11 +119,11 @@ namespace AssetParser {
                 while (pending.Count > 0) {
                     IoDirectoryIndexEntry directory = directories[pending.Pop()];
                     for (int child = directory.FirstChildEntry; child != -1; child = directories[child].NextSiblingEntry) {
-                        directories[child].DirectoryFromMount = directory.DirectoryFromMount.Length == 0 ? names[directories[child].Name] : directory.DirectoryFromMount + "/" + names[directories[child].Name];
+                        directories[child].DirectoryFromMount = Under(directory.DirectoryFromMount, names[directories[child].Name]);
                         pending.Push(child);
                     }
                     for (int file = directory.FirstFileEntry; file != -1; file = files[file].NextFileEntry) {
-                        files[file].PathFromMount = directory.DirectoryFromMount.Length == 0 ? names[files[file].Name] : directory.DirectoryFromMount + "/" + names[files[file].Name];
+                        files[file].PathFromMount = Under(directory.DirectoryFromMount, names[files[file].Name]);
                         byte[] data = ReadChunk(ucas, chunks[files[file].FileEntryIndex], blocks, methods, files[file].PathFromMount);
                         if (data != null)
                             assets.Add(new PackedAsset(data, files[file].PathFromMount));
@@ -131,6 +131,11 @@ namespace AssetParser {
                 }
             }
             return assets;
+        }
+
+        // A name under a directory of the index; the root's path is empty
+        private static string Under(string directory, string name) {
+            return directory.Length == 0 ? name : directory + "/" + name;
         }
 
         private static byte[] ReadChunk(BinaryReader ucas, BlockAllocation chunk, ChunkBlock[] blocks, string[] methods, string name) {
