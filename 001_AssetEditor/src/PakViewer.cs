@@ -20,10 +20,13 @@ namespace AssetEditor
         {
             OpenPath = LoadFile;
             OpenFile = Path.GetFileName(LoadFile);
-            using (BinaryReader file = new BinaryReader(File.Open(LoadFile, FileMode.Open)))
-            {
-                OpenedFile = new Pak(file);
-            }
+            if (Path.GetExtension(LoadFile).ToLower() == ".ucas")
+                OpenedFile = new IoStore(LoadFile);
+            else
+                using (BinaryReader file = new BinaryReader(File.Open(LoadFile, FileMode.Open)))
+                {
+                    OpenedFile = new Pak(file);
+                }
             FileList = OpenedFile.Contents;
 
         }

@@ -127,9 +127,14 @@ namespace AssetEditor
             _rootDirectoryItem.Items = dirItems;
         }
     }
-    public class TreeDataItem
+    public class TreeDataItem : UpdateClass
     {
-        public bool IsExpanded { get; set; }
+        private bool isExpanded;
+        public bool IsExpanded
+        {
+            get => isExpanded;
+            set { isExpanded = value; OnPropertyChanged("IsExpanded"); }
+        }
         public bool IsSelected { get; set; }
         public ObservableCollection<TreeDataItem> Items { get; set; } = new ObservableCollection<TreeDataItem>();
 

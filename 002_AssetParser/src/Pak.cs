@@ -193,6 +193,23 @@ namespace AssetParser {
         }
     }
 
+    // An IoStore container (.ucas), whose index stands in the .utoc of the same name beside it
+    public class IoStore : PakParent {
+        private readonly List<PackedAsset> Assets;
+
+        public IoStore(string fileName) {
+            Assets = Packager.ReadUtoc(Path.ChangeExtension(fileName, ".utoc"));
+            FileCount = Assets.Count;
+            Contents = Assets.Select(x => new UAsset(this, 0, x.Data.Length, 0, false, new List<long[]>()) { FileName = x.Name }).ToArray();
+        }
+
+        public override void ExtractSelected(BinaryReader reader, string folderName) {
+            for (int i = 0; i < FileCount; i++)
+                if (Contents[i].isChecked)
+                    Packager.WriteUnder(folderName, Assets[i]);
+        }
+    }
+
     public abstract class PakParent {
         public string MountPoint;
         public int FileCount;

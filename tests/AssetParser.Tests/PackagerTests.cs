@@ -153,6 +153,28 @@ namespace AssetParser.Tests {
         }
 
         [Fact]
+        public void IoStore_ListsEntriesAndExtractsOnlyThePickedOne() {
+            byte[] first = Encoding.ASCII.GetBytes("first entry");
+            byte[] second = Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat("second entry ", 10)));
+            WriteUtoc(Path.Combine(root, "pakchunk0.utoc"), new[] { "Zlib" },
+                new[] { new[] { ((byte)0, first, first.Length) }, new[] { ((byte)1, ZlibStream.CompressBuffer(second), second.Length) } },
+                new[] { new[] { -1, -1, -1, 1 }, new[] { 0, 0, -1, -1 } },
+                new[] { new[] { 1, 1, 0 }, new[] { 2, -1, 1 } },
+                new[] { "Game", "a.uasset", "b.uexp" });
+
+            string ucas = Path.Combine(root, "pakchunk0.ucas");
+            PakParent store = new IoStore(ucas);
+            Assert.Equal(new[] { "Game/a.uasset", "Game/b.uexp" }, store.Contents.Select(x => x.FileName));
+            store.Contents[1].isChecked = true;
+            string output = Path.Combine(root, "out");
+            using (var reader = new BinaryReader(File.Open(ucas, FileMode.Open)))
+                store.ExtractSelected(reader, output);
+
+            Assert.Equal(second, File.ReadAllBytes(Path.Combine(output, "Game", "b.uexp")));
+            Assert.False(File.Exists(Path.Combine(output, "Game", "a.uasset")));
+        }
+
+        [Fact]
         public void CompressedUnpack_Utoc_UnknownMethodSkipsOnlyThatFile() {
             byte[] data = Encoding.ASCII.GetBytes("plain");
             string utoc = Path.Combine(root, "global.utoc");

@@ -66,16 +66,20 @@ namespace AssetParser {
                             asset.ExtractTo(reader, folderName);
                     }
                 } else if (extension == ".utoc") {
-                    foreach (PackedAsset asset in ReadUtoc(fileName)) {
-                        string path = Path.Combine(folderName, asset.Name);
-                        Directory.CreateDirectory(Path.GetDirectoryName(path));
-                        File.WriteAllBytes(path, asset.Data);
-                    }
+                    foreach (PackedAsset asset in ReadUtoc(fileName))
+                        WriteUnder(folderName, asset);
                 }
             }
         }
 
-        private static List<PackedAsset> ReadUtoc(string fileName) {
+        // Writes an entry's data at its index path under the folder
+        internal static void WriteUnder(string folderName, PackedAsset asset) {
+            string path = Path.Combine(folderName, asset.Name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllBytes(path, asset.Data);
+        }
+
+        internal static List<PackedAsset> ReadUtoc(string fileName) {
             List<PackedAsset> assets = new List<PackedAsset>();
             using (BinaryReader reader = new BinaryReader(File.OpenRead(fileName)))
             using (BinaryReader ucas = new BinaryReader(File.OpenRead(Path.ChangeExtension(fileName, ".ucas")))) {
