@@ -369,7 +369,9 @@ namespace AssetEditor
                         LoadedFile.GetHeaderIndex(anItem.GetType().Name, false), 0, 0L,array.TheStats.Count);
                     if (anItem.NameString != anItem.SubTypeString)
                     {
-                        saveObject.ValueArray.Add(new HeaderDataObject(LoadedFile, anItem.SubType));
+                        // A struct array keeps its struct's name, which names no property class, in SubType; its row's value is the inner type
+                        saveObject.ValueArray.Add(new HeaderDataObject(LoadedFile, anItem is ArrayProperty && typeof(CoreItem).Assembly.GetType("AssetParser." + anItem.SubTypeString) == null
+                            ? LoadedFile.GetHeaderIndex("StructProperty") : anItem.SubType));
                     }
                     Utils.Alert("Sub imported!");
                     LoadedFile.isImporting = false;

@@ -16,7 +16,7 @@ namespace AssetParser.Tests
             ReadFile.Version = 418;
         }
 
-        // One export with an int, a Vector struct, an int array and (withMap) an int to string map
+        // One export with an int, a Vector struct, an int array, an array of MyRow structs and (withMap) an int to string map
         private static string Source(bool withMap = true)
         {
             var w = new AssetWriter { Uexp = true };
@@ -24,12 +24,15 @@ namespace AssetParser.Tests
             w.Import("/Script/Engine", "StaticMesh", 0, "Rock");
             var vector = Join(BitConverter.GetBytes(1.5f), BitConverter.GetBytes(-2f), BitConverter.GetBytes(0.25f));
             var mapTypes = Join(Int(w.Name("IntProperty")), Int(0), Int(w.Name("StrProperty")), Int(0));
+            var rows = Join(w.Prop("Value", "IntProperty", new byte[0], Int(8)), w.None(), w.Prop("Value", "IntProperty", new byte[0], Int(9)), w.None());
+            var structs = Join(Int(2), w.Prop("MyRows", "StructProperty", Join(Int(w.Name("MyRow")), new byte[20]), rows));
             var props = new[] {
                 w.Prop("Count", "IntProperty", new byte[0], Int(42)),
                 w.Prop("Where", "StructProperty", Join(Int(w.Name("Vector")), new byte[20]), vector),
                 w.Prop("List", "ArrayProperty", Join(Int(w.Name("IntProperty")), Int(0)), Join(Int(2), Int(5), Int(6))),
+                w.Prop("MyRows", "ArrayProperty", Join(Int(w.Name("StructProperty")), Int(0)), structs),
                 w.Prop("Prices", "MapProperty", mapTypes, Join(Int(0), Int(1), Int(7), Tools.StringToByte("seven"))) };
-            var data = w.Properties(props.Take(withMap ? 4 : 3).ToArray());
+            var data = w.Properties(props.Take(withMap ? 5 : 4).ToArray());
             w.Exports.Add(new Export { Class = actorClass, Name = "Rock_1", Data = data });
             return w.Save();
         }
@@ -81,7 +84,7 @@ namespace AssetParser.Tests
             RowAdd(asset, Root(asset), "Lives", "IntProperty", 1).ValueArray[0].ImportString("3");
 
             var root = Root(SaveAndReread(asset, path));
-            Assert.Equal(new[] { "Count", "Lives", "Where", "List", "Prices" }, root.TheStats.Cast<SaveObject>().Select(x => x.PropertyName));
+            Assert.Equal(new[] { "Count", "Lives", "Where", "List", "MyRows", "Prices" }, root.TheStats.Cast<SaveObject>().Select(x => x.PropertyName));
             Assert.Equal("3", Values(Row(root, "Lives")));
             Assert.False(Type.GetType("AssetParser.ArrayProperty,AssetParser").IsSubclassOf(typeof(SaveObject)));
         }
@@ -138,6 +141,7 @@ namespace AssetParser.Tests
         [Theory]
         [InlineData("Where")]
         [InlineData("List")]
+        [InlineData("MyRows")]
         [InlineData("Prices")]
         [InlineData(null)] // the export's root sub
         public void ExportedSubImportsIntoAnotherAsset(string name)
@@ -166,7 +170,8 @@ namespace AssetParser.Tests
             var saveObject = new SaveObject(array, asset, anItem.Index, asset.GetHeaderIndex(anItem.NameString, false), 0,
                 asset.GetHeaderIndex(anItem.GetType().Name, false), 0, 0L, array.TheStats.Count);
             if (anItem.NameString != anItem.SubTypeString)
-                saveObject.ValueArray.Add(new HeaderDataObject(asset, anItem.SubType));
+                saveObject.ValueArray.Add(new HeaderDataObject(asset, anItem is ArrayProperty && typeof(CoreItem).Assembly.GetType("AssetParser." + anItem.SubTypeString) == null
+                    ? asset.GetHeaderIndex("StructProperty") : anItem.SubType));
             asset.isImporting = false;
 
             var imported = Root(SaveAndReread(asset, path)).TheSubs.Single(x => x.NameString == sub.NameString);
@@ -187,7 +192,7 @@ namespace AssetParser.Tests
             Root(asset).TheStats.Move(1, 0);
 
             var root = Root(SaveAndReread(asset, path));
-            Assert.Equal(new[] { "Where", "Count", "List", "Prices" }, root.TheStats.Cast<SaveObject>().Select(x => x.PropertyName));
+            Assert.Equal(new[] { "Where", "Count", "List", "MyRows", "Prices" }, root.TheStats.Cast<SaveObject>().Select(x => x.PropertyName));
             Assert.Equal("Vector", Values(Row(root, "Where")));
             Assert.Equal("1.5,-2,0.25", Values((SaveObject)root.TheSubs.Single(x => x.NameString == "Where").TheStats[0]));
         }
