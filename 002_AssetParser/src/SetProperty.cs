@@ -7,6 +7,14 @@ namespace AssetParser
     public class SetProperty : CoreItem
     {
         int mKey;
+        private string importKey;
+
+        // The key type as a word, so that an exported set keeps it
+        public string KeyType
+        {
+            get { return Asset.GetHeaderRef(mKey); }
+            set { if (Asset == null) importKey = value; else mKey = Asset.GetHeaderIndex(value); }
+        }
 
         public SetProperty() { }
 
@@ -24,6 +32,7 @@ namespace AssetParser
         // For Set Arrays
         public SetProperty(BinaryReader reader, ReadFile fileReader, int mKey, int x, int name, int length, int type) : base(fileReader, x, name, type)
         {
+            this.mKey = mKey;
             Tools.ClassCreate(fileReader.GetHeaderRef(mKey), this, reader, fileReader, x, name, 0, mKey, length, 0, reader.BaseStream.Position, false);
         }
 
@@ -32,7 +41,10 @@ namespace AssetParser
         {
             mKey = 0;
             if (ReadFile.Version > 414)
+            {
                 mKey = reader.ReadInt32();
+                reader.Expect(0);
+            }
             reader.Blank(5);
             int totalArrayItems = reader.ReadInt32();
             if (ReadFile.Version > 414)
@@ -50,6 +62,12 @@ namespace AssetParser
 
             new SaveObject(theObj, fileReader, index, name, nIndex, type, flag, reader.BaseStream.Position);
             theObj.TheSubs.Add(new MapProperty(index, reader, fileReader, length, name, type, totalArrayItems));
+        }
+
+        public override void UpdateRefs(ReadFile fileReader)
+        {
+            base.UpdateRefs(fileReader);
+            KeyType = importKey;
         }
 
         // Rebuilding

@@ -16,7 +16,7 @@ namespace AssetParser.Tests
             ReadFile.Version = 418;
         }
 
-        // One export with an int, a Vector struct, an int array, an array of MyRow structs and (withMap) an int to string map
+        // One export with an int, a Vector struct, an int array, an array of MyRow structs, an int set, an int and (withMap) an int to string map
         private static string Source(bool withMap = true)
         {
             var w = new AssetWriter { Uexp = true };
@@ -31,8 +31,10 @@ namespace AssetParser.Tests
                 w.Prop("Where", "StructProperty", Join(Int(w.Name("Vector")), new byte[20]), vector),
                 w.Prop("List", "ArrayProperty", Join(Int(w.Name("IntProperty")), Int(0)), Join(Int(2), Int(5), Int(6))),
                 w.Prop("MyRows", "ArrayProperty", Join(Int(w.Name("StructProperty")), Int(0)), structs),
+                w.Prop("MySet", "SetProperty", Join(Int(w.Name("IntProperty")), Int(0)), Join(Int(0), Int(3), Int(11), Int(22), Int(33))),
+                w.Prop("After", "IntProperty", new byte[0], Int(9)),
                 w.Prop("Prices", "MapProperty", mapTypes, Join(Int(0), Int(1), Int(7), Tools.StringToByte("seven"))) };
-            var data = w.Properties(props.Take(withMap ? 5 : 4).ToArray());
+            var data = w.Properties(props.Take(withMap ? 7 : 6).ToArray());
             w.Exports.Add(new Export { Class = actorClass, Name = "Rock_1", Data = data });
             return w.Save();
         }
@@ -84,7 +86,7 @@ namespace AssetParser.Tests
             RowAdd(asset, Root(asset), "Lives", "IntProperty", 1).ValueArray[0].ImportString("3");
 
             var root = Root(SaveAndReread(asset, path));
-            Assert.Equal(new[] { "Count", "Lives", "Where", "List", "MyRows", "Prices" }, root.TheStats.Cast<SaveObject>().Select(x => x.PropertyName));
+            Assert.Equal(new[] { "Count", "Lives", "Where", "List", "MyRows", "MySet", "After", "Prices" }, root.TheStats.Cast<SaveObject>().Select(x => x.PropertyName));
             Assert.Equal("3", Values(Row(root, "Lives")));
             Assert.False(Type.GetType("AssetParser.ArrayProperty,AssetParser").IsSubclassOf(typeof(SaveObject)));
         }
@@ -142,6 +144,7 @@ namespace AssetParser.Tests
         [InlineData("Where")]
         [InlineData("List")]
         [InlineData("MyRows")]
+        [InlineData("MySet")]
         [InlineData("Prices")]
         [InlineData(null)] // the export's root sub
         public void ExportedSubImportsIntoAnotherAsset(string name)
@@ -192,7 +195,7 @@ namespace AssetParser.Tests
             Root(asset).TheStats.Move(1, 0);
 
             var root = Root(SaveAndReread(asset, path));
-            Assert.Equal(new[] { "Where", "Count", "List", "MyRows", "Prices" }, root.TheStats.Cast<SaveObject>().Select(x => x.PropertyName));
+            Assert.Equal(new[] { "Where", "Count", "List", "MyRows", "MySet", "After", "Prices" }, root.TheStats.Cast<SaveObject>().Select(x => x.PropertyName));
             Assert.Equal("Vector", Values(Row(root, "Where")));
             Assert.Equal("1.5,-2,0.25", Values((SaveObject)root.TheSubs.Single(x => x.NameString == "Where").TheStats[0]));
         }

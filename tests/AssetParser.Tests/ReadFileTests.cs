@@ -15,7 +15,7 @@ namespace AssetParser.Tests
         }
 
 
-        // One export holding a property of each plain type, a Str, a Name, an Object, a Text, a Vector and an int array
+        // One export holding a property of each plain type, a Str, a Name, an Object, a Text, a Vector, an int array, an int set and an int after it
         private static AssetWriter EveryType(bool uexp)
         {
             var w = new AssetWriter { Uexp = uexp };
@@ -37,7 +37,9 @@ namespace AssetParser.Tests
                 w.Prop("Mesh", "ObjectProperty", new byte[0], Int(mesh)),
                 w.Prop("Title", "TextProperty", new byte[0], Join(Int(0), new byte[1], Tools.StringToByte("ns"), Tools.StringToByte("key"), Tools.StringToByte("Big Rock"))),
                 w.Prop("Where", "StructProperty", Join(Int(w.Name("Vector")), new byte[20]), vector),
-                w.Prop("List", "ArrayProperty", Join(Int(w.Name("IntProperty")), Int(0)), Join(Int(2), Int(5), Int(6))));
+                w.Prop("List", "ArrayProperty", Join(Int(w.Name("IntProperty")), Int(0)), Join(Int(2), Int(5), Int(6))),
+                w.Prop("MySet", "SetProperty", Join(Int(w.Name("IntProperty")), Int(0)), Join(Int(0), Int(3), Int(11), Int(22), Int(33))),
+                w.Prop("After", "IntProperty", new byte[0], Int(9)));
             w.Exports.Add(new Export { Class = actorClass, Name = "Rock_1", Data = data, Preloads = uexp ? new[] { -1, -2 } : new int[0] });
             return w;
         }
@@ -70,11 +72,14 @@ namespace AssetParser.Tests
             Assert.Equal("Big Rock,ns,key", rows["Title"]);
             Assert.Equal("Vector", rows["Where"]);
             Assert.Equal("IntProperty", rows["List"]);
+            Assert.Equal("9", rows["After"]);
 
             var vector = (SaveObject)root.TheSubs.Single(x => x.NameString == "Where").TheStats.Single();
             Assert.Equal("1.5,-2,0.25", Values(vector));
             var list = root.TheSubs.Single(x => x.NameString == "List");
             Assert.Equal(new[] { "5", "6" }, list.TheStats.Cast<SaveObject>().Select(Values));
+            var set = root.TheSubs.Single(x => x.NameString == "MySet");
+            Assert.Equal(new[] { "11", "22", "33" }, set.TheSubs.Select(x => Values((SaveObject)x.TheStats.Single())));
         }
 
         [Theory]
