@@ -51,15 +51,16 @@ namespace AssetEditor
             {
                 var n = new AssemblyName(e.Name);
                 // Lookups use the simple name plus .dll, so a request whose simple name is Foo
-                // checks the key Foo.dll and matches only a resource named exactly that.
-                var ll = n.Name + ".dll";
-                if (!assemblies.ContainsKey(ll))
+                // matches the resource Foo.dll, with or without a prefix such as AssetEditor.Libs.
+                var ll = "." + n.Name + ".dll";
+                var key = assemblies.Keys.FirstOrDefault(k => ("." + k).EndsWith(ll, StringComparison.InvariantCultureIgnoreCase));
+                if (key == null)
                 {
                     // Returning null leaves the assembly unresolved, so the runtime reports the
                     // load failure as usual.
                     return null;
                 }
-                return assemblies[ll];
+                return assemblies[key];
             };
         }
     }

@@ -106,7 +106,7 @@ namespace AssetEditor
         public ICommand MoveRowUp => new RelayCommand(p => DecreaseIndex());
         private void DecreaseIndex()
         {
-            if (SelectedSection.Base is CoreItem item && intoIndex > 0)
+            if (SelectedSection?.Base is CoreItem item && intoIndex > 0)
             {
                 item.TheStats.Move(intoIndex, intoIndex - 1);
             }
@@ -115,7 +115,7 @@ namespace AssetEditor
         public ICommand MoveRowDown => new RelayCommand(p => IncreaseIndex());
         private void IncreaseIndex()
         {
-            if (SelectedSection.Base is CoreItem item && intoIndex < item.TheStats.Count-1)
+            if (SelectedSection?.Base is CoreItem item && intoIndex < item.TheStats.Count-1)
             {
                 item.TheStats.Move(intoIndex, intoIndex + 1);
             }
@@ -189,6 +189,7 @@ namespace AssetEditor
             catch (Exception e)
             {
                 Utils.Alert(e);
+                return;
             }
             FileName = LoadName;
             //Try to create the tree view
@@ -255,7 +256,7 @@ namespace AssetEditor
         //Integer properties
 
         //Index currently showing in the grid view
-        public int intoIndex => (ShownGrid.DataContext as indexTracker).intoIndex;
+        public int intoIndex => (ShownGrid?.DataContext as indexTracker)?.intoIndex ?? -1;
 
         //Paste in copy from excel or google sheets
 
@@ -268,7 +269,7 @@ namespace AssetEditor
 
             try
             {
-                if (topRow.Length == 1 && SelectedSection.Tag as string == "Header List")
+                if (topRow.Length == 1 && SelectedSection?.Tag as string == "Header List")
                 {
                     for (int ind = 0; ind < pastein.Length; ind++)
                     {
@@ -288,7 +289,7 @@ namespace AssetEditor
                 else
                 {
                     //Checks if it's a core item and tab delimited and the selected section is a core item
-                    if (topRow.Length > 4 && SelectedSection.Base is CoreItem theInfo)
+                    if (topRow.Length > 4 && SelectedSection?.Base is CoreItem theInfo)
                     {
                         var coreItem = (CoreItem)SelectedSection.Base;
                         for (int ind = 0; ind < pastein.Length; ind++)
@@ -399,7 +400,7 @@ namespace AssetEditor
             }
             else
             {
-                SelectedSection.Expand(doExpand);
+                SelectedSection?.Expand(doExpand);
             }
 
             OnPropertyChanged("SectionList");

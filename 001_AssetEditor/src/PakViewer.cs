@@ -23,7 +23,7 @@ namespace AssetEditor
             if (Path.GetExtension(LoadFile).ToLower() == ".ucas")
                 OpenedFile = new IoStore(LoadFile);
             else
-                using (BinaryReader file = new BinaryReader(File.Open(LoadFile, FileMode.Open)))
+                using (BinaryReader file = new BinaryReader(File.OpenRead(LoadFile)))
                 {
                     OpenedFile = new Pak(file);
                 }
@@ -39,7 +39,7 @@ namespace AssetEditor
             folder.Title = "Save asset files to location";
             if (folder.ShowDialog() == CommonFileDialogResult.Ok)
             {
-                using (BinaryReader filepath = new BinaryReader(File.Open(OpenPath, FileMode.Open)))
+                using (BinaryReader filepath = new BinaryReader(File.OpenRead(OpenPath)))
                 {
 
                     OpenedFile.ExtractSelected(filepath, folder.FileName);

@@ -32,8 +32,8 @@ namespace AssetParser {
 
         #region function overrides
         public virtual void ImportString(string newValue) {
-            int.TryParse(newValue, out int temp);
-            Value = temp;
+            if (int.TryParse(newValue, out int temp))
+                Value = temp;
         }
 
         public virtual void UpdateRef(ReadFile fileReader) {

@@ -61,7 +61,7 @@ namespace AssetParser
             }
 
             new SaveObject(theObj, fileReader, index, name, nIndex, type, flag, reader.BaseStream.Position);
-            theObj.TheSubs.Add(new MapProperty(index, reader, fileReader, length, name, type, totalArrayItems));
+            theObj.TheSubs.Add(new SetProperty(index, reader, fileReader, length, name, type, totalArrayItems));
         }
 
         public override void UpdateRefs(ReadFile fileReader)
@@ -77,7 +77,7 @@ namespace AssetParser
             string subTypeClass = fileReader.GetHeaderRef(theData.GetValue<int>(0));              
             for (int x = 0; x < theObj.TheStats.Count; x++)
             {
-                 builder.AddBits(theData.GetValue<int>(0)); // MKey
+                 builder.AddBits(((SaveObject)theObj.TheStats[x]).GetValue<int>(0));
             }
         }
 

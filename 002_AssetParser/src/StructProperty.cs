@@ -65,16 +65,8 @@ namespace AssetParser
 
                     int mem_length = reader.ReadInt32();
                     int mem_flag = reader.ReadInt32();
-                        //Handle the edge case if the pointer pos is wrong, see W1ASDChar for example: "mhCustomCharacterData":{"type": 16, "nameInt":39079073}
                     long pos = reader.BaseStream.Position + ((ReadFile.Version > 412) ? 1 : 0);
-                    try
-                    {
-                        Tools.ClassCreate(mem_typeObj, this, reader, fileReader, index, mem_nameInt, nameIndex, mem_typeInt, mem_length, mem_flag, pos, true);
-                    }
-                    catch
-                    {
-                        reader.BaseStream.Position = pos + mem_length;
-                    }
+                    Tools.ClassCreate(mem_typeObj, this, reader, fileReader, index, mem_nameInt, nameIndex, mem_typeInt, mem_length, mem_flag, pos, true);
                 }
 
                 index++;

@@ -314,19 +314,16 @@ namespace AssetParser
         public static void SerialiseObject(object theObject, string fileName)
         { 
             var serializer = CreateCustomSerializer();
-            TextWriter writer = new StreamWriter(fileName);
-            serializer.Serialize(writer, theObject);
-            writer.Close();
+            using (TextWriter writer = new StreamWriter(fileName))
+                serializer.Serialize(writer, theObject);
         }
         public static CoreItem DeserialiseObject(string fileName)
         {
             try
             {
                 var serializer = CreateCustomSerializer();
-                TextReader reader = new StreamReader(fileName);
-                CoreItem deserializedItem = (CoreItem)serializer.Deserialize(reader);
-                reader.Close();
-                return deserializedItem;
+                using (TextReader reader = new StreamReader(fileName))
+                    return (CoreItem)serializer.Deserialize(reader);
             }
             catch
             {

@@ -30,20 +30,15 @@ namespace AssetParser
         {
             reader.Expect(0);
             int total = reader.ReadInt32();
-            try
+            for(int x = 0; x < total; x++)
             {
-                for(int x = 0; x < total; x++)
-                {
-                    int type = reader.ReadInt32();
+                int type = reader.ReadInt32();
 
-                    var theObj = new SaveObject(this, fileReader, x, type);
-                    theObj.Tag = reader.ReadInt32();
+                var theObj = new SaveObject(this, fileReader, x, type);
+                theObj.Tag = reader.ReadInt32();
 
-                    TheSubs.Add(new StructProperty(x, reader, fileReader, length, type, type));
-                }
-                
-            } 
-            catch (System.Exception) { }
+                TheSubs.Add(new StructProperty(x, reader, fileReader, length, type, type));
+            }
         }
 
        

@@ -93,6 +93,28 @@ namespace AssetParser.Tests {
         }
 
         [Fact]
+        public void OldLayoutSetSavesItsElements() {
+            ReadFile.Version = 414;
+            var asset = new ReadFile();
+            foreach (string name in new[] { "None", "MySet", "SetProperty" })
+                asset.HeadArray.Add(new StringBinding(name));
+            var w = new BinaryWriter(new MemoryStream());
+            foreach (int value in new[] { 1, 0, 2, 0, 20, 0 }) // MySet, SetProperty, size, flag
+                w.Write(value);
+            w.Write(new byte[5]);
+            foreach (int value in new[] { 3, 11, 22, 33 })
+                w.Write(value);
+            w.Write(0L); // None
+            byte[] bytes = ((MemoryStream)w.BaseStream).ToArray();
+
+            var root = new StructProperty(0, new BinaryReader(new MemoryStream(bytes)), asset, bytes.Length, 0, 0);
+            var builder = new System.Collections.Generic.List<byte>();
+            StructProperty.Construct(root, asset, builder);
+
+            Assert.Equal(bytes, builder.ToArray());
+        }
+
+        [Fact]
         public void UtocGlobalWritesCsvOfEntries() {
             string before = Directory.GetCurrentDirectory();
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
@@ -114,6 +136,7 @@ namespace AssetParser.Tests {
                 Directory.SetCurrentDirectory(dir);
                 new UtocGlobal(new BinaryReader(w.BaseStream));
                 string csv = Directory.GetFiles(dir).Single();
+                Assert.Equal("tex.csv", Path.GetFileName(csv));
                 Assert.Equal(new[] {
                     "Beta, 0A 00 00 00 00 00 00 00, 00 FF 00 00 00 00 00 00, 03 00 00 00 00 00 00 00, 10, 65280, 3",
                     "Alpha, 01 00 00 00 00 00 00 00, 02 00 00 00 00 00 00 00, 08 07 06 05 04 03 02 01, 1, 2, 72623859790382856",

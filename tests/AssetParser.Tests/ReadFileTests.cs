@@ -15,7 +15,7 @@ namespace AssetParser.Tests
         }
 
 
-        // One export holding a property of each plain type, a Str, a Name, an Object, a Text, a Vector, an int array, an int set and an int after it
+        // One export holding a property of each plain type, a Str, a Name, an Object, a Text, a Vector, a PerPlatformFloat, an int array, an int set and an int after it
         private static AssetWriter EveryType(bool uexp)
         {
             var w = new AssetWriter { Uexp = uexp };
@@ -37,6 +37,7 @@ namespace AssetParser.Tests
                 w.Prop("Mesh", "ObjectProperty", new byte[0], Int(mesh)),
                 w.Prop("Title", "TextProperty", new byte[0], Join(Int(0), new byte[1], Tools.StringToByte("ns"), Tools.StringToByte("key"), Tools.StringToByte("Big Rock"))),
                 w.Prop("Where", "StructProperty", Join(Int(w.Name("Vector")), new byte[20]), vector),
+                w.Prop("Scale", "StructProperty", Join(Int(w.Name("PerPlatformFloat")), new byte[20]), Join(Int(1), BitConverter.GetBytes(0.5f))),
                 w.Prop("List", "ArrayProperty", Join(Int(w.Name("IntProperty")), Int(0)), Join(Int(2), Int(5), Int(6))),
                 w.Prop("MySet", "SetProperty", Join(Int(w.Name("IntProperty")), Int(0)), Join(Int(0), Int(3), Int(11), Int(22), Int(33))),
                 w.Prop("After", "IntProperty", new byte[0], Int(9)));
@@ -112,6 +113,11 @@ namespace AssetParser.Tests
             var reread = new ReadFile(path).ContentArray[0].TheSubs[0].TheStats.Cast<SaveObject>().ToList();
             Assert.Equal("1000", Values(reread.Single(x => x.PropertyName == "Count")));
             Assert.Equal("BrandNew,0", Values(reread.Single(x => x.PropertyName == "Tag")));
+
+            // A constant's cell given back its own text keeps its value
+            var constant = new ConstDataObject(asset, 1);
+            constant.StringValue = constant.StringValue;
+            Assert.Equal("Rock_1", constant.StringValue);
         }
 
         [Fact]
@@ -145,6 +151,28 @@ namespace AssetParser.Tests
             Assert.Equal(new[] { "Apple,0", "Pear,1" }, entries.TheStats.Cast<SaveObject>().Select(Values));
 
             asset.SaveFile(path);
+            Assert.Equal(before, File.ReadAllBytes(Path.ChangeExtension(path, ".uexp")));
+        }
+
+        [Fact]
+        public void PropertiesThatCannotBeReadKeepTheirBytes()
+        {
+            var w = new AssetWriter { Uexp = true };
+            var odd = w.Prop("Odd", "OddProperty", new byte[0], Int(5));
+            w.Exports.Add(new Export { Class = w.Import("/Script/Engine", "Class", 0, "Actor"), Name = "Rock_1", Data = w.Properties(odd, w.Prop("After", "IntProperty", new byte[0], Int(9))) });
+            var row = Join(w.Prop("Cost", "IntProperty", new byte[0], Int(9)), w.None());
+            var oddRow = Join(odd, w.None());
+            w.Exports.Add(new Export
+            {
+                Class = w.Import("/Script/Engine", "Class", 0, "DataTable"),
+                Name = "Prices",
+                Data = Join(w.None(), Int(0), Int(2), Int(w.Name("RowA")), Int(0), row, Int(w.Name("RowB")), Int(0), oddRow)
+            });
+            var path = w.Save();
+            var before = File.ReadAllBytes(Path.ChangeExtension(path, ".uexp"));
+
+            new ReadFile(path).SaveFile(path);
+
             Assert.Equal(before, File.ReadAllBytes(Path.ChangeExtension(path, ".uexp")));
         }
 

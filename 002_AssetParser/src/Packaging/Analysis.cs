@@ -33,7 +33,7 @@ namespace AssetParser.Packaging
                 debugprint[i] = $"{nameList[linkedList[i].nameID]}, {BitConverter.ToString(linkedList[i].unknown4).Replace("-", " ")}, {BitConverter.ToString(linkedList[i].unknown5).Replace("-", " ")}, {BitConverter.ToString(linkedList[i].unknown6).Replace("-", " ")}, {BitConverter.ToUInt64(linkedList[i].unknown4, 0)}, {BitConverter.ToUInt64(linkedList[i].unknown5, 0)}, {BitConverter.ToUInt64(linkedList[i].unknown6, 0)}";
             }
             Console.WriteLine(1);
-            File.WriteAllLines(@"E:\UnrealProjects\Maine\WindowsNoEditor\Maine\Content\Paks\tex.csv", debugprint);
+            File.WriteAllLines("tex.csv", debugprint);
             Console.WriteLine(2);
         
         }
