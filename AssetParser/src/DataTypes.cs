@@ -249,14 +249,14 @@ namespace AssetParser {
 
 
 
-    public class firstItem {
+    public class IoChunkId {
         public UInt64 ChunkHash;   //8 bytes
         public byte Flags1;
         public byte Flags2;
         public byte Flags3;
         public byte Flags4;
 
-        public firstItem(BinaryReader reader) {
+        public IoChunkId(BinaryReader reader) {
             ChunkHash = reader.ReadUInt64();
             Flags1 = reader.ReadByte();
             Flags2 = reader.ReadByte();

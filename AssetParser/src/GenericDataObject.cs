@@ -21,13 +21,13 @@ public abstract class UpdateClass : INotifyPropertyChanged
 
 public class DataObject<T> : DataObject
 {
-    public T Value { get; set; }
+    public new T Value { get; set; }
     
     /// <summary>
     /// Left out of XML serialization because its text is derived from Value.
     /// </summary>
     [XmlIgnore]
-    public string StringValue {
+    public new string StringValue {
         get {
             return ToString();
         }

@@ -6,6 +6,8 @@ using System.Linq;
 namespace AssetParser {
     #region Pak Stuff
     public class Pak : PakParent {
+        internal const int PakMagicNumber = 0x5A6F12E1;
+
         public long Start;
         public long FilesStart;
         public long DataStart;
@@ -19,8 +21,6 @@ namespace AssetParser {
         }
 
         private void CreatePak(BinaryReader reader) {
-            int PakMagicNumber = 0x5A6F12E1;
-
             reader.BaseStream.Seek(-44, SeekOrigin.End);
             if (reader.ReadInt32() == PakMagicNumber)
                 Spacer = 0;
@@ -61,14 +61,14 @@ namespace AssetParser {
             }
             reader.BaseStream.Position = DataStart;
 
-            int num45 = reader.ReadInt32();
+            int mountPointLength = reader.ReadInt32();
             reader.BaseStream.Position -= 4;
-            BinaryReader fileData = new BinaryReader(new MemoryStream());
+            BinaryReader fileData;
 
             Console.WriteLine(reader.BaseStream.Position);
-            Console.WriteLine(num45);
+            Console.WriteLine(mountPointLength);
 
-            if (num45 < 0 || num45 > 255) {
+            if (mountPointLength < 0 || mountPointLength > 255) {
                 //AES
                 byte[] key = Properties.Settings.Default.AESString.HexToByte();
                 int length = (int)(Start - reader.BaseStream.Position);
@@ -119,15 +119,15 @@ namespace AssetParser {
                 Dictionary<int, int> offsetTable = new Dictionary<int, int>();
 
                 for (int i = 0; i < FileCount; i++) {
-                    long num168 = 0L;
+                    long offset = 0L;
                     Int32 compressionMethodIndex = -1;
                     fileData.ReadByte();
                     fileData.ReadByte();
                     byte flags2 = fileData.ReadByte();
                     if (fileData.ReadByte() == 0x60) 
-                        num168 = fileData.ReadInt64();
+                        offset = fileData.ReadInt64();
                     else
-                        num168 = fileData.ReadUInt32();
+                        offset = fileData.ReadUInt32();
 
                     int fileSize = fileData.ReadInt32(); //param -> fileSize
                     List<long[]> chunkOffsets = new List<long[]>(0);
@@ -138,15 +138,15 @@ namespace AssetParser {
                         if (fileSize > 65536) { //If The file is split into chunks
                             numChunks = (int)Math.Ceiling(fileSize / (float)65536);
                             long curChunkDataOffset = (57 + 16 * numChunks);  //calculate The offset for First chunk
-                            for (int i2 = 0; i2 < numChunks; i2++) {
+                            for (int chunk = 0; chunk < numChunks; chunk++) {
                                 int cmpSize = fileData.ReadInt32();
-                                chunkOffsets.Add(new long[2] { num168 + curChunkDataOffset, num168 + curChunkDataOffset + cmpSize });
+                                chunkOffsets.Add(new long[2] { offset + curChunkDataOffset, offset + curChunkDataOffset + cmpSize });
                                 curChunkDataOffset += cmpSize;
                             }
                         }
                     }
 
-                    Contents[i] = new UAsset(this, num168, fileSize, compressionMethodIndex, isCompressed, chunkOffsets);
+                    Contents[i] = new UAsset(this, offset, fileSize, compressionMethodIndex, isCompressed, chunkOffsets);
                 }
                 Console.WriteLine(fileData.BaseStream.Position);
                 //Contents is build now just need to link in FileNames

@@ -462,9 +462,9 @@ namespace AssetParser
         }
     }
     public class TextProperty : SaveObject {
-        private int check;
-        private byte check2;
-        private byte[] skip;
+        private int flags;
+        private byte historyType;
+        private byte[] rawHistory;
         public TextProperty() {
         }
         public TextProperty(ReadFile fileReader, bool needsInit = false) {
@@ -479,19 +479,19 @@ namespace AssetParser
             {
                 Tag = reader.ReadInt32();
                 reader.ReadByte();
-                string test = reader.ReadLengthPrefixedString();
-                string test2 = reader.ReadLengthPrefixedString();
+                string textNamespace = reader.ReadLengthPrefixedString();
+                string key = reader.ReadLengthPrefixedString();
                 AddStat(reader.ReadLengthPrefixedString());
-                AddStat(test);
-                AddStat(test2);
+                AddStat(textNamespace);
+                AddStat(key);
             }
             else
             {
                 Console.WriteLine("a " + reader.BaseStream.Position);
                 fileReader.ExtraByte(reader, fromStruct);
-                check = reader.ReadInt32();
-                check2 = reader.ReadByte();
-                if (check2 == 255)
+                flags = reader.ReadInt32();
+                historyType = reader.ReadByte();
+                if (historyType == 255)
                 {
                     if(ReadFile.Version > 421)
                     {
@@ -507,46 +507,46 @@ namespace AssetParser
                         AddStat("");
                         AddStat("");
                     }
-                } else if (check2 == 11)
+                } else if (historyType == 11)
                 {
                     var number = reader.ReadInt32();
                     reader.ReadBytes(4);
                     AddStat(reader.ReadLengthPrefixedString());
                     AddStat(number);
                 }
-                else if (check2 == 4)
+                else if (historyType == 4)
                 {
-                    skip = reader.ReadBytes(length - 5);
+                    rawHistory = reader.ReadBytes(length - 5);
                 }
                 else
                 {
-                    string test3 = reader.ReadLengthPrefixedString();
-                    string test4 = reader.ReadLengthPrefixedString();
-                    string test5 = reader.ReadLengthPrefixedString();
-                    AddStat(test5);
-                    AddStat(test3);
-                    AddStat(test4);
+                    string textNamespace = reader.ReadLengthPrefixedString();
+                    string key = reader.ReadLengthPrefixedString();
+                    string source = reader.ReadLengthPrefixedString();
+                    AddStat(source);
+                    AddStat(textNamespace);
+                    AddStat(key);
                 }
                 
-                Tag = check;
+                Tag = flags;
             }
  
         }
 
         public static void Construct(List<byte> builder, SaveObject item)
         {
-            int check = 0;
-            TextProperty store = item as TextProperty;
-            if (store != null)
-                check = store.check2;
+            int historyType = 0;
+            TextProperty text = item as TextProperty;
+            if (text != null)
+                historyType = text.historyType;
 
-            string a = item.GetValue<string>(0);
-            string b = item.GetValue<string>(1);
-            string c = item.GetValue<string>(2);
-            string d = item.GetValue<string>(3);
+            string source = item.GetValue<string>(0);
+            string textNamespace = item.GetValue<string>(1);
+            string key = item.GetValue<string>(2);
+            string numberText = item.GetValue<string>(3);
 
             
-            if ((check == 255 && ReadFile.Version > 421) || (String.IsNullOrWhiteSpace(a)))
+            if ((historyType == 255 && ReadFile.Version > 421) || (String.IsNullOrWhiteSpace(source)))
             {
                 var head = new List<byte>();
                 var items = new List<byte>();
@@ -567,18 +567,18 @@ namespace AssetParser
                 builder.AddRange(items);
                 return;
             }
-            else if (check == 4)
+            else if (historyType == 4)
             {
-                builder.AddBits(store.skip.Length + 5);
+                builder.AddBits(text.rawHistory.Length + 5);
                 builder.AddRange(new byte[5]);
-                builder.AddBits(store.check);
-                builder.Add(store.check2);
-                builder.AddRange(store.skip);
+                builder.AddBits(text.flags);
+                builder.Add(text.historyType);
+                builder.AddRange(text.rawHistory);
                 return;
             }
-            else if (check == 11)
+            else if (historyType == 11)
             {
-                builder.AddBits(a.Length + 18);
+                builder.AddBits(source.Length + 18);
                 builder.AddRange(new byte[9]);
                 builder.Add(11);
                 builder.AddBits(item.GetValue<int>(1));
@@ -586,40 +586,40 @@ namespace AssetParser
                 builder.AddRange(Tools.StringToByte(item.GetValue<string>(0)));
                 return;
             }
-            else if (d != null)
+            else if (numberText != null)
             {
-                builder.AddBits(a.Length + 18);
+                builder.AddBits(source.Length + 18);
                 builder.AddRange(new byte[9]);
                 builder.Add(11);
-                builder.AddBits(d);
+                builder.AddBits(numberText);
                 builder.AddRange(new byte[4]);
-                builder.AddRange(Tools.StringToByte(a));
+                builder.AddRange(Tools.StringToByte(source));
                 return;
             }
             var theData = new List<byte>();
 
             theData.AddBits(item.Tag);
             theData.Add(0);
-            theData.AddRange(Tools.StringToByte(b));
-            theData.AddRange(Tools.StringToByte(c));
+            theData.AddRange(Tools.StringToByte(textNamespace));
+            theData.AddRange(Tools.StringToByte(key));
 
-            if (a == null)
+            if (source == null)
             {
                 theData.AddBits(1);
                 theData.Add(0); 
             }
-            else if (Tools.ContainsUnicodeCharacter(a))
+            else if (Tools.ContainsUnicodeCharacter(source))
             {
-                theData.AddBits(-a.Length-1);
-                theData.AddRange(System.Text.Encoding.Unicode.GetBytes(a));
+                theData.AddBits(-source.Length-1);
+                theData.AddRange(System.Text.Encoding.Unicode.GetBytes(source));
                 theData.Add(0);
                 theData.Add(0);
 
             }
             else
             {
-                theData.AddBits(a.Length + 1);
-                theData.AddRange(System.Text.Encoding.ASCII.GetBytes(a));
+                theData.AddBits(source.Length + 1);
+                theData.AddRange(System.Text.Encoding.ASCII.GetBytes(source));
                 theData.Add(0);
             }
 
@@ -635,31 +635,29 @@ namespace AssetParser
         {
             if (fromStruct)
             {
-                var theData2 = new List<byte>();
-                Construct(theData2, theData);
-                builder.AddRange(theData2);
+                Construct(builder, theData);
 
             }
             else
             {
                 var source = theData.GetValue<string>(0);
-                var a = theData.GetValue<string>(1);
-                var b = theData.GetValue<string>(2);
+                var textNamespace = theData.GetValue<string>(1);
+                var key = theData.GetValue<string>(2);
 
                 builder.AddBits(theData.Tag);
                 builder.Add(0);
-                if (a.Length > 0)
+                if (textNamespace.Length > 0)
                 {
-                    builder.AddBits(a.Length + 1);
-                    builder.AddRange(System.Text.Encoding.ASCII.GetBytes(a));
+                    builder.AddBits(textNamespace.Length + 1);
+                    builder.AddRange(System.Text.Encoding.ASCII.GetBytes(textNamespace));
                     builder.Add(0);
                 }
                 else
                 {
                     builder.AddRange(new byte[4]);
                 }
-                builder.AddBits(b.Length + 1);
-                builder.AddRange(System.Text.Encoding.ASCII.GetBytes(b));
+                builder.AddBits(key.Length + 1);
+                builder.AddRange(System.Text.Encoding.ASCII.GetBytes(key));
                 builder.Add(0);
                 builder.AddBits(source.Length + 1);
                 builder.AddRange(System.Text.Encoding.ASCII.GetBytes(source));

@@ -73,8 +73,8 @@ namespace AssetParser
                     var unknown3 = reader.ReadInt32();
                     var unknownSize = reader.ReadInt32();
 
-                    var unknown4 = reader.ReadInt32();
-                    for (int i = 0; i < unknown4; i++)
+                    var customVersionCount = reader.ReadInt32();
+                    for (int i = 0; i < customVersionCount; i++)
                     {
                         reader.ReadBytes(16);
                         reader.ReadInt32();
@@ -101,7 +101,7 @@ namespace AssetParser
 
                     Tools.Expect(reader, 0);
 
-                    if (headerStart - (unknown4 * 20) > 185)
+                    if (headerStart - (customVersionCount * 20) > 185)
                     {
                         if (Version < 414)
                             Version = 418;
@@ -118,7 +118,7 @@ namespace AssetParser
                     var unknownSize2 = reader.ReadInt32();
                     Tools.Expect(reader, 0);
 
-                    if (headerStart - (unknown4 * 20) == 185)
+                    if (headerStart - (customVersionCount * 20) == 185)
                     {
                         if (Version > 414)
                             Version = 413;
@@ -135,7 +135,7 @@ namespace AssetParser
                     Tools.Expect(reader, 0);
 
                     var potentialThumbStart = 0;
-                    if (headerStart - (unknown4 * 20) > 185)
+                    if (headerStart - (customVersionCount * 20) > 185)
                     {
                         var unknown12 = reader.ReadInt32();
                         potentialThumbStart = reader.ReadInt32();
@@ -488,7 +488,7 @@ namespace AssetParser
         /// Add the extra byte in 4.18 and above
         /// </summary>
         /// <param name="reader"></param>
-        /// <param name="fromStruct">Is this within a struct, meaning it will be before the next element (FIRST ONLY THIS IS THE FIX)</param>
+        /// <param name="fromStruct">Is this within a struct, meaning it will be before the next element</param>
         public void ExtraByte(BinaryReader reader, bool fromStruct)
         {
             if (Version > 412 & fromStruct)
@@ -504,15 +504,15 @@ namespace AssetParser
             {
                 var word = HeadArray[i].Word;
                 bytesHeaderList.AddRange(Tools.StringToByte(word));
-                var bytes_ = BitConverter.GetBytes(CRCGenerator.GenerateHash(word, Tools.ContainsUnicodeCharacter(word) ? Encoding.Unicode : Encoding.ASCII));
+                var hash = BitConverter.GetBytes(CRCGenerator.GenerateHash(word, Tools.ContainsUnicodeCharacter(word) ? Encoding.Unicode : Encoding.ASCII));
 
                 if (word.StartsWith("/game") || word.StartsWith("/engine"))
                 {
-                    bytes_[2] = 0x00;
-                    bytes_[3] = 0x00;
+                    hash[2] = 0x00;
+                    hash[3] = 0x00;
                 }
 
-                bytesHeaderList.AddRange(bytes_);
+                bytesHeaderList.AddRange(hash);
             }
 
             List<byte> bytesJumpList = new List<byte>();
@@ -534,10 +534,10 @@ namespace AssetParser
                 int id = 0; int num = 0;
                 for(int i = 0; i < ContentArray.Count; i++)
                 {
-                    var count_ = ReferenceArray.Count(y => y[0] == i + 1);
-                    byteIdList.AddRange(BitConverter.GetBytes(count_));
+                    var count = ReferenceArray.Count(y => y[0] == i + 1);
+                    byteIdList.AddRange(BitConverter.GetBytes(count));
 
-                    num += count_;
+                    num += count;
                     for (; id < num; id++)
                         byteIdList.AddRange(BitConverter.GetBytes(ReferenceArray[id][1]));
                 }
@@ -567,7 +567,7 @@ namespace AssetParser
             }
 
             List<byte> bytesContentInfoList = new List<byte>();
-            var container_start = 4 + headerStart + bytesHeaderList.Count + bytesJumpList.Count + byteIdList.Count + bytesStringList.Count + (gapSize + (unknownList.Length > 4 ? unknownList.Length - 4 : 0)) + (Version < 414 ? ContentArray.Count * 0x48 : ContentArray.Count * 0x68);
+            var containerStart = 4 + headerStart + bytesHeaderList.Count + bytesJumpList.Count + byteIdList.Count + bytesStringList.Count + (gapSize + (unknownList.Length > 4 ? unknownList.Length - 4 : 0)) + (Version < 414 ? ContentArray.Count * 0x48 : ContentArray.Count * 0x68);
 
             for (int i = 0; i < ContentArray.Count; i++)
             {
@@ -595,7 +595,7 @@ namespace AssetParser
                     bytesContentInfoList.AddRange(BitConverter.GetBytes(contentBuffer[i].Count));
                     bytesContentInfoList.AddRange(BitConverter.GetBytes(ContentArray[i].Unknown2));
                 }
-                bytesContentInfoList.AddRange(BitConverter.GetBytes(container_start));
+                bytesContentInfoList.AddRange(BitConverter.GetBytes(containerStart));
 
                 if (Version > 414)
                 {
@@ -628,7 +628,7 @@ namespace AssetParser
                     bytesContentInfoList.AddRange(BitConverter.GetBytes(ContentArray[i].Unknown3));
                 }
 
-                container_start += contentBuffer[i].Count;
+                containerStart += contentBuffer[i].Count;
             }
 
             List<byte>[] output = new List<byte>[2];
@@ -638,61 +638,61 @@ namespace AssetParser
             //byteBuffer fix
             byte[] bytesFirstHeaderBuffer = new byte[headerStart];
             Buffer.BlockCopy(Bytes, 0, bytesFirstHeaderBuffer, 0, headerStart);
-            int b_31 = 20 * (bytesFirstHeaderBuffer[20]);
-            int e = headerStart;
-            Buffer.BlockCopy(BitConverter.GetBytes(e + bytesHeaderList.Count), 0, bytesFirstHeaderBuffer, 69+b_31, 4);
+            int customVersionsSize = 20 * bytesFirstHeaderBuffer[20];
+            int offset = headerStart;
+            Buffer.BlockCopy(BitConverter.GetBytes(offset + bytesHeaderList.Count), 0, bytesFirstHeaderBuffer, 69+customVersionsSize, 4);
             //FStart end
-            e += bytesHeaderList.Count;
+            offset += bytesHeaderList.Count;
             
             //Fend fix
-            Buffer.BlockCopy(BitConverter.GetBytes(e + bytesJumpList.Count), 0, bytesFirstHeaderBuffer, 61 + b_31, 4);
-            e += bytesJumpList.Count;
+            Buffer.BlockCopy(BitConverter.GetBytes(offset + bytesJumpList.Count), 0, bytesFirstHeaderBuffer, 61 + customVersionsSize, 4);
+            offset += bytesJumpList.Count;
 
             //import fix
-            Buffer.BlockCopy(BitConverter.GetBytes(e + bytesContentInfoList.Count), 0, bytesFirstHeaderBuffer, 73 + b_31, 4);
-            e += bytesContentInfoList.Count;
+            Buffer.BlockCopy(BitConverter.GetBytes(offset + bytesContentInfoList.Count), 0, bytesFirstHeaderBuffer, 73 + customVersionsSize, 4);
+            offset += bytesContentInfoList.Count;
 
             //misc
             if (Version > 414)
-                Buffer.BlockCopy(BitConverter.GetBytes(e + gapSize + unknownList.Length), 0, bytesFirstHeaderBuffer, 189 + b_31, 4);
+                Buffer.BlockCopy(BitConverter.GetBytes(offset + gapSize + unknownList.Length), 0, bytesFirstHeaderBuffer, 189 + customVersionsSize, 4);
 
             //Exports fix
             if (Version < 414)
-                Buffer.BlockCopy(BitConverter.GetBytes(e + byteIdList.Count), 0, bytesFirstHeaderBuffer, 81 + b_31, 4);
+                Buffer.BlockCopy(BitConverter.GetBytes(offset + byteIdList.Count), 0, bytesFirstHeaderBuffer, 81 + customVersionsSize, 4);
 
             if (Uexp == null)
-                e += byteIdList.Count;
-            e += gapSize;
+                offset += byteIdList.Count;
+            offset += gapSize;
 
             //Total header size
-            Buffer.BlockCopy(BitConverter.GetBytes(e + bytesStringList.Count), 0, bytesFirstHeaderBuffer, 165 + b_31, 4);
-            e += unknownList.Length > 4 ? unknownList.Length - 4 : 0;
+            Buffer.BlockCopy(BitConverter.GetBytes(offset + bytesStringList.Count), 0, bytesFirstHeaderBuffer, 165 + customVersionsSize, 4);
+            offset += unknownList.Length > 4 ? unknownList.Length - 4 : 0;
 
             if (Uexp != null)
-                e += byteIdList.Count;
+                offset += byteIdList.Count;
 
-            e += bytesStringList.Count;
+            offset += bytesStringList.Count;
 
             //Bulk Size fix
-            Buffer.BlockCopy(BitConverter.GetBytes(e + 4), 0, bytesFirstHeaderBuffer, 24 + b_31, 4);
+            Buffer.BlockCopy(BitConverter.GetBytes(offset + 4), 0, bytesFirstHeaderBuffer, 24 + customVersionsSize, 4);
             for (int i = 0; i < contentBuffer.Count; i++)
             {
-                e += contentBuffer[i].Count;
+                offset += contentBuffer[i].Count;
             }
 
             //Asset fix
-            Buffer.BlockCopy(BitConverter.GetBytes(e + 4), 0, bytesFirstHeaderBuffer, 169 + b_31, 4);
+            Buffer.BlockCopy(BitConverter.GetBytes(offset + 4), 0, bytesFirstHeaderBuffer, 169 + customVersionsSize, 4);
 
             //Counts
-            Buffer.BlockCopy(BitConverter.GetBytes(HeadArray.Count), 0, bytesFirstHeaderBuffer, 41 + b_31, 4);
-            Buffer.BlockCopy(BitConverter.GetBytes(ContentArray.Count), 0, bytesFirstHeaderBuffer, 57 + b_31, 4);
-            Buffer.BlockCopy(BitConverter.GetBytes(LinkArray.Count), 0, bytesFirstHeaderBuffer, 65 + b_31, 4);
-            Buffer.BlockCopy(BitConverter.GetBytes(StringArray.Count), 0, bytesFirstHeaderBuffer, 77 + b_31, 4);
+            Buffer.BlockCopy(BitConverter.GetBytes(HeadArray.Count), 0, bytesFirstHeaderBuffer, 41 + customVersionsSize, 4);
+            Buffer.BlockCopy(BitConverter.GetBytes(ContentArray.Count), 0, bytesFirstHeaderBuffer, 57 + customVersionsSize, 4);
+            Buffer.BlockCopy(BitConverter.GetBytes(LinkArray.Count), 0, bytesFirstHeaderBuffer, 65 + customVersionsSize, 4);
+            Buffer.BlockCopy(BitConverter.GetBytes(StringArray.Count), 0, bytesFirstHeaderBuffer, 77 + customVersionsSize, 4);
 
             if (Version < 414)
             {
-                Buffer.BlockCopy(BitConverter.GetBytes(ContentArray.Count), 0, bytesFirstHeaderBuffer, (Version < 414 ? 109 : 113) + b_31, 4);
-                Buffer.BlockCopy(BitConverter.GetBytes(HeadArray.Count), 0, bytesFirstHeaderBuffer, (Version < 414 ? 113 : 117) + b_31, 4);
+                Buffer.BlockCopy(BitConverter.GetBytes(ContentArray.Count), 0, bytesFirstHeaderBuffer, 109 + customVersionsSize, 4);
+                Buffer.BlockCopy(BitConverter.GetBytes(HeadArray.Count), 0, bytesFirstHeaderBuffer, 113 + customVersionsSize, 4);
             }
 
             bytes.AddRange(bytesFirstHeaderBuffer);
@@ -702,8 +702,7 @@ namespace AssetParser
             //Gap and unknown list (above 414)
             if (Version > 414)
             {
-                var aaaa = new byte[gapSize - (Uexp != null ? 0 : 4)];
-                bytes.AddRange(aaaa);
+                bytes.AddRange(new byte[gapSize - (Uexp != null ? 0 : 4)]);
                 bytes.AddRange(unknownList);
             }
 
@@ -715,15 +714,15 @@ namespace AssetParser
             //Add the .uexp
             if(Uexp != null)
             {
-                List<byte> bytes2 = new List<byte>();
+                List<byte> uexpBytes = new List<byte>();
                 //Import content
                 for (int i = 0; i < contentBuffer.Count; i++)
                 {
-                    bytes2.AddRange(contentBuffer[i]);
+                    uexpBytes.AddRange(contentBuffer[i]);
                 }
 
-                bytes2.AddRange(BitConverter.GetBytes(unchecked((int)0x9E2A83C1)));
-                output[1] = bytes2;
+                uexpBytes.AddRange(BitConverter.GetBytes(unchecked((int)0x9E2A83C1)));
+                output[1] = uexpBytes;
             }
             //No .uexp
             if(Uexp == null)

@@ -74,7 +74,6 @@ namespace AssetParser
 
         public static void Construct(SaveObject theData, CoreItem theObj, ReadFile fileReader, List<byte> builder)
         {
-            string subTypeClass = fileReader.GetHeaderRef(theData.GetValue<int>(0));              
             for (int x = 0; x < theObj.TheStats.Count; x++)
             {
                  builder.AddBits(((SaveObject)theObj.TheStats[x]).GetValue<int>(0));

@@ -213,48 +213,40 @@ namespace AssetParser
             }
             return bytes;
         }
-        public static System.Type CheckType(string theClass) {
-            System.Type theType = System.Type.GetType("AssetParser." + theClass);
-            if (theType == null) throw new Exception("Type " + theClass + " does not exist.\n");
-            return theType;
+        public static System.Type CheckType(string className) {
+            System.Type type = System.Type.GetType("AssetParser." + className);
+            if (type == null) throw new Exception("Type " + className + " does not exist.\n");
+            return type;
         }
-        public static object ClassCreate(string theClass, params object[] paramaters)
+        public static object ClassCreate(string className, params object[] parameters)
         {
-            return Activator.CreateInstance(CheckType(theClass),paramaters);
+            return Activator.CreateInstance(CheckType(className), parameters);
         }
-        public static object ClassInvoke(string theClass, string methodName, params object[] paramaters)
+        public static object ClassInvoke(string className, string methodName, params object[] parameters)
         {
-            MethodInfo theInfo = CheckType(theClass).GetMethod(methodName);
-            if (theInfo == null) throw new Exception("Method " + methodName + " does not exist on class " + theClass + ".");
+            MethodInfo method = CheckType(className).GetMethod(methodName);
+            if (method == null) throw new Exception("Method " + methodName + " does not exist on class " + className + ".");
             else
-            {       try {return theInfo.Invoke(null, paramaters);}
-                    catch (Exception e) { 
-                    
-                    string param = ""; if (paramaters != null)
-                    {
-                        for (int i = 0; i < paramaters.Length; i++)
-                        {
-                            param += paramaters[i]?.ToString() + "\n";
-                        }
-                    }
+            {       try {return method.Invoke(null, parameters);}
+                    catch (Exception e) {
                     Alert("Method Missing?\n" + e);
-                    throw e; }
+                    throw; }
             }
         }
         private static XmlSerializer CreateCustomSerializer()
         {
-            XmlAttributes awesomeOverrides = new XmlAttributes();
-            awesomeOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(ArrayProperty)));
-            awesomeOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(DataTable)));
-            awesomeOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(GameplayTagContainerStruct)));
-            awesomeOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(MapProperty)));
-            awesomeOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(SetProperty)));
-            awesomeOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(StructProperty)));
-            awesomeOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(FunctionItem)));
-            awesomeOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(MemberProperty)));
-            awesomeOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(ClassProperty)));
-            awesomeOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(UserDefinedEnum)));
-            awesomeOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(CoreItem)));
+            XmlAttributes subOverrides = new XmlAttributes();
+            subOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(ArrayProperty)));
+            subOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(DataTable)));
+            subOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(GameplayTagContainerStruct)));
+            subOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(MapProperty)));
+            subOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(SetProperty)));
+            subOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(StructProperty)));
+            subOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(FunctionItem)));
+            subOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(MemberProperty)));
+            subOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(ClassProperty)));
+            subOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(UserDefinedEnum)));
+            subOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(CoreItem)));
 
             XmlAttributes statOverrides = new XmlAttributes();
             statOverrides.XmlArrayItems.Add(new XmlArrayItemAttribute(typeof(AssetObjectProperty)));
@@ -307,7 +299,7 @@ namespace AssetParser
             
 
             XmlAttributeOverrides overrides = new XmlAttributeOverrides();
-            overrides.Add(typeof(CoreItem), "TheSubs", awesomeOverrides);
+            overrides.Add(typeof(CoreItem), "TheSubs", subOverrides);
             overrides.Add(typeof(CoreItem), "TheStats", statOverrides);
             return new XmlSerializer(typeof(CoreItem), overrides);
         }

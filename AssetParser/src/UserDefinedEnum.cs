@@ -14,13 +14,13 @@ namespace AssetParser
             
             for (int i = 0; i < size; i++)
             {
-                SaveObject mine = new SaveObject(this, fileReader, i, fileReader.GetHeaderIndex("DisplayNames"), 0, fileReader.GetHeaderIndex("DisplayNames"), 0, reader.BaseStream.Position);
-                mine.AddHStat(reader.ReadInt32());
+                SaveObject entry = new SaveObject(this, fileReader, i, fileReader.GetHeaderIndex("DisplayNames"), 0, fileReader.GetHeaderIndex("DisplayNames"), 0, reader.BaseStream.Position);
+                entry.AddHStat(reader.ReadInt32());
                 Tools.Expect(reader, 0);
-                mine.AddStat(reader.ReadByte());
+                entry.AddStat(reader.ReadByte());
             }
             
-            Tools.Expect((long)reader.ReadByte(), 1);
+            Tools.Expect(reader.ReadByte(), 1);
         }
 
         public static void Construct(CoreItem theObj, ReadFile fileReader, List<byte> builder)

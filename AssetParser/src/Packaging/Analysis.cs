@@ -19,21 +19,21 @@ namespace AssetParser.Packaging
             {
                 linkedList[i] = new UtocLinked(reader);
             }
-            var namecount = linkedList.Max(x => x.nameID) + 1;
+            var nameCount = linkedList.Max(x => x.nameID) + 1;
             reader.ReadBytes(8);
             while (reader.PeekChar() == 0) { reader.ReadByte(); }
-            nameList = new string[namecount];
-            for (int i = 0; i < namecount; i++)
+            nameList = new string[nameCount];
+            for (int i = 0; i < nameCount; i++)
             {
                 nameList[i] = reader.ReadBytePrefixedString();
             }
-            string[] debugprint = new string[count];
+            string[] lines = new string[count];
             for (int i = 0; i < count; i++)
             {
-                debugprint[i] = $"{nameList[linkedList[i].nameID]}, {BitConverter.ToString(linkedList[i].unknown4).Replace("-", " ")}, {BitConverter.ToString(linkedList[i].unknown5).Replace("-", " ")}, {BitConverter.ToString(linkedList[i].unknown6).Replace("-", " ")}, {BitConverter.ToUInt64(linkedList[i].unknown4, 0)}, {BitConverter.ToUInt64(linkedList[i].unknown5, 0)}, {BitConverter.ToUInt64(linkedList[i].unknown6, 0)}";
+                lines[i] = $"{nameList[linkedList[i].nameID]}, {BitConverter.ToString(linkedList[i].unknown4).Replace("-", " ")}, {BitConverter.ToString(linkedList[i].unknown5).Replace("-", " ")}, {BitConverter.ToString(linkedList[i].unknown6).Replace("-", " ")}, {BitConverter.ToUInt64(linkedList[i].unknown4, 0)}, {BitConverter.ToUInt64(linkedList[i].unknown5, 0)}, {BitConverter.ToUInt64(linkedList[i].unknown6, 0)}";
             }
             Console.WriteLine(1);
-            File.WriteAllLines("tex.csv", debugprint);
+            File.WriteAllLines("tex.csv", lines);
             Console.WriteLine(2);
         
         }

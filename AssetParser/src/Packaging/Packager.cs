@@ -35,7 +35,7 @@ namespace AssetParser {
                 byte[] indexData = index.ToArray();
                 long indexOffset = writer.BaseStream.Position;
                 writer.Write(indexData);
-                writer.Write(0x5A6F12E1);
+                writer.Write(Pak.PakMagicNumber);
                 writer.Write(3);
                 writer.Write(indexOffset);
                 writer.Write((long)indexData.Length);
@@ -95,7 +95,7 @@ namespace AssetParser {
                 reader.BaseStream.Position = headerSize;
 
                 for (int i = 0; i < entryCount; i++)
-                    new firstItem(reader);
+                    new IoChunkId(reader);
                 BlockAllocation[] chunks = new BlockAllocation[entryCount];
                 for (int i = 0; i < entryCount; i++)
                     chunks[i] = new BlockAllocation(reader);
