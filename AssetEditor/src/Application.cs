@@ -4,15 +4,11 @@
  * resource into memory at once and then answers the runtime's AssemblyResolve requests from that
  * cache.
  */
-using Microsoft.WindowsAPICodePack.Dialogs;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows;
-using System.Windows.Media.TextFormatting;
-using System.Xml.Serialization;
-using Microsoft.Win32;
 using System.Reflection;
 
 namespace AssetEditor
@@ -49,11 +45,11 @@ namespace AssetEditor
             }
             AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
             {
-                var n = new AssemblyName(e.Name);
+                var name = new AssemblyName(e.Name);
                 // Lookups use the simple name plus .dll, so a request whose simple name is Foo
                 // matches the resource Foo.dll, with or without a prefix such as AssetEditor.Libs.
-                var ll = "." + n.Name + ".dll";
-                var key = assemblies.Keys.FirstOrDefault(k => ("." + k).EndsWith(ll, StringComparison.InvariantCultureIgnoreCase));
+                var suffix = "." + name.Name + ".dll";
+                var key = assemblies.Keys.FirstOrDefault(k => ("." + k).EndsWith(suffix, StringComparison.InvariantCultureIgnoreCase));
                 if (key == null)
                 {
                     // Returning null leaves the assembly unresolved, so the runtime reports the

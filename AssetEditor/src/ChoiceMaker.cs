@@ -37,60 +37,57 @@ namespace AssetEditor
         public static ObservableCollection<DataGridColumn> DataGridColumns { get { if (_dataGridColumns == null) { _dataGridColumns = new ObservableCollection<DataGridColumn>(); } return _dataGridColumns; } set => _dataGridColumns = value; }
 
 
-        public static System.Windows.Controls.UserControl SwitchView(Object testCase)
+        public static UserControl SwitchView(Object data)
         {
-            System.Windows.Controls.UserControl some = null;
+            UserControl grid = null;
 
             // The first matching type test wins. The collection cases get a GenericGrid of that
             // element type, and everything else, including null, goes to a
             // GenericGrid<UpdateClass>.
-            if (testCase is ObservableCollection<StringBinding> casted2) { some = new HeaderGrid(); some.DataContext = new GenericGrid<StringBinding>(casted2); }
-            else if (testCase is ObservableCollection<LinkedClass> casted3) { some = new LinkedGrid(); some.DataContext = new GenericGrid<LinkedClass>(casted3); }
-            else if (testCase is ObservableCollection<int[]> casted4) { some = new ReferenceGrid(); some.DataContext = new GenericGrid<int[]>(casted4); }
-            else if (testCase is ObservableCollection<ContentObject> casted) { some = new MemberGrid(); some.DataContext = new GenericGrid<ContentObject>(casted); }
-            else if (testCase is FunctionItem casted5) { some = new NewFunctionGrid(); some.DataContext = new GenericGrid<UpdateClass>(casted5); }
-            else if (testCase is MemberProperty casted6) { some = new PropertyGrid(); some.DataContext = new GenericGrid<UpdateClass>(casted6); }
-            else if (testCase is TableStruct casted7) { some = new PropertyGrid(); some.DataContext = new GenericGrid<UpdateClass>(casted7); }
-            else if (testCase is ClassProperty casted8) { some = new ClassGrid(); some.DataContext = new GenericGrid<UpdateClass>(casted8); }
-            else { some =  new StructGrid(); some.DataContext = new GenericGrid<UpdateClass>(testCase); }
+            if (data is ObservableCollection<StringBinding> names) { grid = new HeaderGrid(); grid.DataContext = new GenericGrid<StringBinding>(names); }
+            else if (data is ObservableCollection<LinkedClass> imports) { grid = new LinkedGrid(); grid.DataContext = new GenericGrid<LinkedClass>(imports); }
+            else if (data is ObservableCollection<int[]> references) { grid = new ReferenceGrid(); grid.DataContext = new GenericGrid<int[]>(references); }
+            else if (data is ObservableCollection<ContentObject> exports) { grid = new MemberGrid(); grid.DataContext = new GenericGrid<ContentObject>(exports); }
+            else if (data is FunctionItem function) { grid = new NewFunctionGrid(); grid.DataContext = new GenericGrid<UpdateClass>(function); }
+            else if (data is MemberProperty member) { grid = new PropertyGrid(); grid.DataContext = new GenericGrid<UpdateClass>(member); }
+            else if (data is TableStruct table) { grid = new PropertyGrid(); grid.DataContext = new GenericGrid<UpdateClass>(table); }
+            else if (data is ClassProperty classItem) { grid = new ClassGrid(); grid.DataContext = new GenericGrid<UpdateClass>(classItem); }
+            else { grid = new StructGrid(); grid.DataContext = new GenericGrid<UpdateClass>(data); }
             try
             {
  
                 // Generic classes are invariant, so only the GenericGrid<UpdateClass> branches
                 // reach column building; the collection branches leave the shared columns as they
                 // were.
-                if (some.DataContext is GenericGrid<UpdateClass> uni)
+                if (grid.DataContext is GenericGrid<UpdateClass> rows)
                 {
                     // Column count is the longest ValueArray across items. A null ListData, an
                     // empty list or an item that isn't a DataContainer throws here and ends in
                     // NoDataGrid.
-                    int myMax = uni.ListData.Max(x => ((DataContainer)x).ValueArray.Count);
+                    int columnCount = rows.ListData.Max(x => ((DataContainer)x).ValueArray.Count);
 
                     // Discards the previous view's columns; the getter then supplies a fresh
                     // collection.
                     DataGridColumns = null;
 
-                    var index = 0;
-                    for (var i = 0; i < myMax; i++)
+                    for (var i = 0; i < columnCount; i++)
                     {
-                        index = i;
-
-                        Style SomeStyle = new Style();
-                        SomeStyle.Setters.Add(new Setter(TextBlock.ForegroundProperty, System.Windows.Media.Brushes.Black));
+                        Style cellStyle = new Style();
+                        cellStyle.Setters.Add(new Setter(TextBlock.ForegroundProperty, Brushes.Black));
                         // Each cell takes its background from that value's bgCol and shows its
                         // Value as a tooltip.
-                        SomeStyle.Setters.Add(new Setter(Control.BackgroundProperty, new System.Windows.Data.Binding("ValueArray[" + i.ToString() + "].bgCol") ));
-                        SomeStyle.Setters.Add(new Setter(TextBlock.ToolTipProperty, new System.Windows.Data.Binding("ValueArray[" + i.ToString() + "].Value")));
+                        cellStyle.Setters.Add(new Setter(Control.BackgroundProperty, new System.Windows.Data.Binding("ValueArray[" + i.ToString() + "].bgCol") ));
+                        cellStyle.Setters.Add(new Setter(TextBlock.ToolTipProperty, new System.Windows.Data.Binding("ValueArray[" + i.ToString() + "].Value")));
 
 
-                        // Headers are one-based while bindings stay zero-based: with myMax 3,
+                        // Headers are one-based while bindings stay zero-based: with columnCount 3,
                         // columns Value1 to Value3 bind ValueArray[0] to
                         // ValueArray[2].StringValue.
-                        DataGridColumns.Add(new DataGridTextColumn() { Header = "Value" + (++index).ToString(), Binding = new System.Windows.Data.Binding("ValueArray[" + i.ToString() + "].StringValue"), CellStyle = SomeStyle });
+                        DataGridColumns.Add(new DataGridTextColumn() { Header = "Value" + (i + 1).ToString(), Binding = new System.Windows.Data.Binding("ValueArray[" + i.ToString() + "].StringValue"), CellStyle = cellStyle });
                     }
                     // Only the first item's runtime type is checked, and the three extra columns
                     // follow the value columns.
-                    if (uni.ListData.Count > 0 && uni.ListData[0].GetType().Name != "UnnamedData") // Add the nIndex and Flag
+                    if (rows.ListData.Count > 0 && rows.ListData[0].GetType().Name != "UnnamedData") // Add the nIndex and Flag
                     {
                         DataGridColumns.Add(new DataGridTextColumn() { Header = "nIndex", Binding = new System.Windows.Data.Binding("NameIndex") });
                         DataGridColumns.Add(new DataGridTextColumn() { Header = "Flag", Binding = new System.Windows.Data.Binding("Flag") });
@@ -107,7 +104,7 @@ namespace AssetEditor
                 return new NoDataGrid();
             }
 
-            return some;
+            return grid;
         }
 
     }
@@ -118,7 +115,7 @@ namespace AssetEditor
     /// </summary>
     public class GenericGrid<T> : UpdateClass, indexTracker
     {
-        public ObservableCollection<System.Windows.Controls.DataGridColumn> DataGridColumns
+        public ObservableCollection<DataGridColumn> DataGridColumns
         {
             get
             {
@@ -144,7 +141,6 @@ namespace AssetEditor
                     // SwitchView creates GenericGrid before its try block, so that exception
                     // leaves SwitchView.
                     CoreItem DataObjSub = (CoreItem)DataObj;
-                    if (DataObj is MemberProperty) { DataObjSub = DataObj as MemberProperty; } else if (DataObj is ClassProperty) { DataObjSub = DataObj as ClassProperty;  }
                     if (DataObjSub != null)
                     {
                         // Stays null if TheStats is not an ObservableCollection<T>.

@@ -3,10 +3,8 @@ using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.ComponentModel;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls;
@@ -88,10 +86,10 @@ namespace AssetEditor
 
         //Commands to unpack and package assets
         public ICommand MenuOpen => new RelayCommand(p => OpenFile());
-        public ICommand PakFolder => new RelayCommand(p => SelecteFolder());
+        public ICommand PakFolder => new RelayCommand(p => SelectFolder());
 
         //Package the folder into a pak file
-        private void SelecteFolder()
+        private void SelectFolder()
         {
             CommonOpenFileDialog dialog = new CommonOpenFileDialog();
             dialog.IsFolderPicker = true;
@@ -289,9 +287,8 @@ namespace AssetEditor
                 else
                 {
                     //Checks if it's a core item and tab delimited and the selected section is a core item
-                    if (topRow.Length > 4 && SelectedSection?.Base is CoreItem theInfo)
+                    if (topRow.Length > 4 && SelectedSection?.Base is CoreItem)
                     {
-                        var coreItem = (CoreItem)SelectedSection.Base;
                         for (int ind = 0; ind < pastein.Length; ind++)
                         {
                             if (!string.IsNullOrEmpty(pastein[ind]))
@@ -435,12 +432,9 @@ namespace AssetEditor
                             {
                                 if (TypeName.IsSubclassOf(typeof(SaveObject)))
                                 {
-                                    //Get section and create object
-                                    CoreItem array = selectedsection.Base as CoreItem;
-
                                     //Create type, update indices and all, add to first data position, and refresh the treeview
                                     SaveObject save = (SaveObject)Tools.ClassCreate(AddType, new object[] { LoadedFile, true });
-                                    save.Index = array.TheStats.Count;
+                                    save.Index = item.TheStats.Count;
                                     save.NameInt = LoadedFile.GetHeaderIndex(AddName, true);
                                     save.TypeInt = LoadedFile.GetHeaderIndex(AddType, true);
                                     save.UpdateRef(LoadedFile);

@@ -1,8 +1,6 @@
-using AssetParser;
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 
 namespace AssetEditor
 {
@@ -18,12 +16,10 @@ namespace AssetEditor
 
         protected void CellDoubleClick(object sender, RoutedEventArgs e)
         {
-            DataGridCell dataGridCell = null;
-            TextBox textBox = null;
-            dataGridCell = sender as DataGridCell;
+            DataGridCell dataGridCell = sender as DataGridCell;
             if (dataGridCell == null) return;
             Console.WriteLine(dataGridCell.Content);
-            textBox = dataGridCell.Content as TextBox;
+            TextBox textBox = dataGridCell.Content as TextBox;
             if (textBox == null) return;
             Console.WriteLine(textBox);
             textBox.SelectAll();

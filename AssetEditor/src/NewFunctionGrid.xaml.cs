@@ -2,9 +2,6 @@
  * Code-behind for a grid view whose constructor only loads the XAML, which attaches a double-click
  * handler to every cell.
  */
-using Microsoft.WindowsAPICodePack.Dialogs;
-using System.Windows;
-
 namespace AssetEditor
 {
     /// <summary>

@@ -1,8 +1,6 @@
 using System.Linq;
 using System.IO;
-using System.Windows;
 using System.Windows.Input;
-using System.Windows.Controls;
 using AssetParser;
 using Microsoft.WindowsAPICodePack.Dialogs;
 
@@ -39,10 +37,9 @@ namespace AssetEditor
             folder.Title = "Save asset files to location";
             if (folder.ShowDialog() == CommonFileDialogResult.Ok)
             {
-                using (BinaryReader filepath = new BinaryReader(File.OpenRead(OpenPath)))
+                using (BinaryReader reader = new BinaryReader(File.OpenRead(OpenPath)))
                 {
-
-                    OpenedFile.ExtractSelected(filepath, folder.FileName);
+                    OpenedFile.ExtractSelected(reader, folder.FileName);
                 }
             }
         }

@@ -84,7 +84,7 @@ namespace AssetEditor
                 Base = theData.ContentArray
             };
             //Loop through the content array first to get each item
-            for (int curObj = 0; curObj < theData.ContentArray.Count(); curObj++)
+            for (int curObj = 0; curObj < theData.ContentArray.Count; curObj++)
             {
                 TreeDataItem temp = new TreeDataItem
                 {
@@ -94,8 +94,8 @@ namespace AssetEditor
                 {
                     temp.Base = theData.ContentArray[curObj];
 
-                    UpdateClass savedObject;
-                    CoreItem saveObject = theData.ContentArray[curObj];
+                    UpdateClass save;
+                    CoreItem root = theData.ContentArray[curObj];
                     //Catch the root which is nullstructs, and take the first item
                     if (theData.ContentArray[curObj].TheSubs.Count == 1)
                     {
@@ -104,15 +104,15 @@ namespace AssetEditor
                             temp.Tag += "  (Empty)";
                         }
                         temp.Base = theData.ContentArray[curObj].TheSubs[0];
-                        saveObject = theData.ContentArray[curObj].TheSubs[0];
+                        root = theData.ContentArray[curObj].TheSubs[0];
                     }
                     //Loop through the sub items, should only be one main class, but may be more
-                    for (int subs = 0; subs < saveObject.TheSubs.Count; subs++)
+                    for (int subs = 0; subs < root.TheSubs.Count; subs++)
                     {
                         //Get the item and it's first Linked Class (all of the children are the same)
-                        CoreItem theSub = saveObject.TheSubs[subs];
-                        savedObject = saveObject.TheStats.FirstOrDefault(i => i is SaveObject && (i as SaveObject).Index == theSub.Index);
-                        temp.Items.Add(SubItems(theSub, savedObject));
+                        CoreItem theSub = root.TheSubs[subs];
+                        save = root.TheStats.FirstOrDefault(i => i is SaveObject && (i as SaveObject).Index == theSub.Index);
+                        temp.Items.Add(SubItems(theSub, save));
                     }
                 }
                 else
@@ -145,7 +145,6 @@ namespace AssetEditor
             ObservableCollection<TreeDataItem> items = new ObservableCollection<TreeDataItem>();
             foreach (TreeDataItem item in it.Items)
             {
-                Traverse(item);
                 items.Add(item);
             }
             return items;

@@ -1,6 +1,5 @@
 namespace AssetParser
 {
-    using System;
     using System.Collections.ObjectModel;
     using System.Xml.Serialization;
 

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.IO;
-using System.Security;
-using System.Xml.Serialization;
 
 namespace AssetParser {
     #region data types

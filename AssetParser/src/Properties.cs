@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System;
-using System.Data;
-using System.Linq.Expressions;
 
 namespace AssetParser
 {

@@ -1,4 +1,3 @@
-using K4os.Compression.LZ4;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,8 +1,5 @@
-using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Xml.Serialization;
-using System.ComponentModel;
 using System.Windows.Media;
 
 namespace AssetParser {
