@@ -55,12 +55,12 @@ namespace AssetParser {
             fileReader.ExtraByte(reader, fromStruct);
 
             // get value
-            int val1 = reader.ReadInt32();
+            int nameCount = reader.ReadInt32();
             Console.WriteLine(reader.BaseStream.Position);
-            AddStat(val1);
+            AddStat(nameCount);
             AddStat(reader.ReadInt32());
             Console.WriteLine(reader.BaseStream.Position);
-            if (val1 == 1) {
+            if (nameCount == 1) {
                 AddStat(reader.ReadInt32());
                 AddStat(reader.ReadInt32());
             }
@@ -72,10 +72,10 @@ namespace AssetParser {
             if (fromStruct) {
                 builder.AddLPN(theData.ValueArray.Count * 4, theData.Flag, fromStruct);
             }
-            var temp = theData.GetValue<int>(0);
+            var nameCount = theData.GetValue<int>(0);
             builder.AddBits(theData.GetValue<int>(0));
             builder.AddBits(theData.GetValue<int>(1));
-            if (temp == 1) {
+            if (nameCount == 1) {
                 builder.AddBits(theData.GetValue<int>(2));
                 builder.AddBits(theData.GetValue<int>(3));
             }
@@ -106,9 +106,9 @@ namespace AssetParser {
         }
 
         public static void Rebuild(List<byte> builder, SaveObject theData, CoreItem theObj) {
-            var temp = theData.GetValue<string>(0).Split('-');
-            for (int i = 0; i < temp.Length; i++) {
-                builder.Add(Convert.ToByte(temp[i], 16));
+            var hexBytes = theData.GetValue<string>(0).Split('-');
+            for (int i = 0; i < hexBytes.Length; i++) {
+                builder.Add(Convert.ToByte(hexBytes[i], 16));
             }
         }
     }
@@ -120,9 +120,9 @@ namespace AssetParser {
         }
 
         public static void Rebuild(List<byte> builder, SaveObject theData, CoreItem theObj) {
-            var temp = theData.GetValue<string>(0).Split('-');
-            for (int i = 0; i < temp.Length; i++) {
-                builder.Add(Convert.ToByte(temp[i], 16));
+            var hexBytes = theData.GetValue<string>(0).Split('-');
+            for (int i = 0; i < hexBytes.Length; i++) {
+                builder.Add(Convert.ToByte(hexBytes[i], 16));
             }
         }
     }
@@ -134,9 +134,9 @@ namespace AssetParser {
         }
 
         public static void Rebuild(List<byte> builder, SaveObject theData, CoreItem theObj) {
-            var temp = theData.GetValue<string>(0).Split('-');
-            for (int i = 0; i < temp.Length; i++) {
-                builder.Add(Convert.ToByte(temp[i], 16));
+            var hexBytes = theData.GetValue<string>(0).Split('-');
+            for (int i = 0; i < hexBytes.Length; i++) {
+                builder.Add(Convert.ToByte(hexBytes[i], 16));
             }
         }
     }
@@ -164,9 +164,9 @@ namespace AssetParser {
         }
 
         public static void Rebuild(List<byte> builder, SaveObject theData, CoreItem theObj) {
-            var temp = theData.GetValue<string>(0).Split('-');
-            for (int i = 0; i < temp.Length; i++) {
-                builder.Add(Convert.ToByte(temp[i], 16));
+            var hexBytes = theData.GetValue<string>(0).Split('-');
+            for (int i = 0; i < hexBytes.Length; i++) {
+                builder.Add(Convert.ToByte(hexBytes[i], 16));
             }
         }
     }
@@ -178,9 +178,9 @@ namespace AssetParser {
         }
 
         public static void Rebuild(List<byte> builder, SaveObject theData, CoreItem theObj) {
-            var temp = theData.GetValue<string>(0).Split('-');
-            for (int i = 0; i < temp.Length; i++) {
-                builder.Add(Convert.ToByte(temp[i], 16));
+            var hexBytes = theData.GetValue<string>(0).Split('-');
+            for (int i = 0; i < hexBytes.Length; i++) {
+                builder.Add(Convert.ToByte(hexBytes[i], 16));
             }
         }
     }
@@ -192,9 +192,9 @@ namespace AssetParser {
         }
 
         public static void Rebuild(List<byte> builder, SaveObject theData, CoreItem theObj) {
-            var temp = theData.GetValue<string>(0).Split('-');
-            for (int i = 0; i < temp.Length; i++) {
-                builder.Add(Convert.ToByte(temp[i], 16));
+            var hexBytes = theData.GetValue<string>(0).Split('-');
+            for (int i = 0; i < hexBytes.Length; i++) {
+                builder.Add(Convert.ToByte(hexBytes[i], 16));
             }
         }
     }
@@ -206,9 +206,9 @@ namespace AssetParser {
         }
 
         public static void Rebuild(List<byte> builder, SaveObject theData, CoreItem theObj) {
-            var temp = theData.GetValue<string>(0).Split('-');
-            for (int i = 0; i < temp.Length; i++) {
-                builder.Add(Convert.ToByte(temp[i], 16));
+            var hexBytes = theData.GetValue<string>(0).Split('-');
+            for (int i = 0; i < hexBytes.Length; i++) {
+                builder.Add(Convert.ToByte(hexBytes[i], 16));
             }
         }
     }
@@ -220,9 +220,9 @@ namespace AssetParser {
         }
 
         public static void Rebuild(List<byte> builder, SaveObject theData, CoreItem theObj) {
-            var temp = theData.GetValue<string>(0).Split('-');
-            for (int i = 0; i < temp.Length; i++) {
-                builder.Add(Convert.ToByte(temp[i], 16));
+            var hexBytes = theData.GetValue<string>(0).Split('-');
+            for (int i = 0; i < hexBytes.Length; i++) {
+                builder.Add(Convert.ToByte(hexBytes[i], 16));
             }
         }
     }
@@ -234,9 +234,9 @@ namespace AssetParser {
         }
 
         public static void Rebuild(List<byte> builder, SaveObject theData, CoreItem theObj) {
-            var temp = theData.GetValue<string>(0).Split('-');
-            for (int i = 0; i < temp.Length; i++) {
-                builder.Add(Convert.ToByte(temp[i], 16));
+            var hexBytes = theData.GetValue<string>(0).Split('-');
+            for (int i = 0; i < hexBytes.Length; i++) {
+                builder.Add(Convert.ToByte(hexBytes[i], 16));
             }
         }
     }

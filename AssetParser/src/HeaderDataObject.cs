@@ -54,7 +54,7 @@ namespace AssetParser
 				Value = result;
 				return;
 			}
-			this.Value = Asset.GetHeaderIndex(newValue, true);
+			Value = Asset.GetHeaderIndex(newValue, true);
 		}
 
 		public override string ToString()

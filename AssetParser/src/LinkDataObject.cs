@@ -56,7 +56,7 @@ namespace AssetParser
 				return;
 			}
 			exportstring = newValue;
-			this.Value = Asset.GetLinkFromHeaderIndex(Asset.GetHeaderIndex(newValue, true));
+			Value = Asset.GetLinkFromHeaderIndex(Asset.GetHeaderIndex(newValue, true));
 		}
 
 		public override string ToString()

@@ -288,10 +288,10 @@ namespace AssetParser
                     Tools.CheckLocation(reader, size6);
                     Console.WriteLine(string.Format("location = {0}", size6));
 
-                    var size12 = (size7 - size6) / 8;
-                    Console.WriteLine(string.Format("Jumpers -  {0}", size12));
-                    CheckLength(reader, size12 * 8L);
-                    reader.ReadBytes(size12 * 8);
+                    var jumperCount = (size7 - size6) / 8;
+                    Console.WriteLine(string.Format("Jumpers -  {0}", jumperCount));
+                    CheckLength(reader, jumperCount * 8L);
+                    reader.ReadBytes(jumperCount * 8);
 
                     Tools.CheckLocation(reader, size7);
                     Console.WriteLine(string.Format("location = {0}", size7));
@@ -339,8 +339,8 @@ namespace AssetParser
 
                     Tools.CheckLocation(reader, size9);
 
-                    var size13 = reader.ReadInt32();
-                    for (int i = 0; i < size13; i++)
+                    var entryCount = reader.ReadInt32();
+                    for (int i = 0; i < entryCount; i++)
                     {
                         reader.ReadUInt64();
                         reader.ReadInt32();

@@ -21,10 +21,10 @@ namespace AssetParser
 
         public static void Rebuild(List<byte> builder, SaveObject theData, CoreItem theObj)
         {
-            var theInts = theData.GetValue<string>(0).Split('-');
-            for (var i=0; i<theInts.Length; i++)
+            var hexBytes = theData.GetValue<string>(0).Split('-');
+            for (var i=0; i<hexBytes.Length; i++)
             {
-                builder.Add(System.Convert.ToByte(theInts[i], 16));
+                builder.Add(System.Convert.ToByte(hexBytes[i], 16));
             }
             for(var i = 1; i < 7; i++)
             {

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 
@@ -100,7 +99,7 @@ namespace AssetParser
 
             Construct(theData, theObj, fileReader, subBuilder);
             builder.AddBits(subBuilder.Count + 8L); // Length of data after length and flags
-            builder.AddBits(Convert.ToInt32(theData.Flag));
+            builder.AddBits(theData.Flag);
             builder.Add(0);
             builder.AddBits(theObj.TheStats.Count);
             builder.AddRange(subBuilder);

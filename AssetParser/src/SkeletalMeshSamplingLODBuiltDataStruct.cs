@@ -15,11 +15,11 @@ namespace AssetParser
 
         public static void Rebuild(List<byte> builder, SaveObject theData, CoreItem theObj)
         {
-            var theString = theData.GetValue<string>(0);
-            int NumberChars = theString.Length;
-            var bytes = new byte[NumberChars / 2];
-            for (int i = 0; i < NumberChars; i += 2)
-                bytes[i / 2] = System.Convert.ToByte(theString.Substring(i, 2), 16);
+            var hexString = theData.GetValue<string>(0);
+            int numberChars = hexString.Length;
+            var bytes = new byte[numberChars / 2];
+            for (int i = 0; i < numberChars; i += 2)
+                bytes[i / 2] = System.Convert.ToByte(hexString.Substring(i, 2), 16);
             builder.AddRange(bytes);
         }
     }

@@ -81,9 +81,9 @@ namespace AssetParser
 
         public static void Rebuild(List<byte> builder, SaveObject theData, CoreItem theObj)
         {
-            var hexString = theData.GetValue<string>(0).Split('-');
-            for (int i = 0; i < hexString.Length; i++)
-                builder.Add(Convert.ToByte(hexString[i], 16));
+            var hexBytes = theData.GetValue<string>(0).Split('-');
+            for (int i = 0; i < hexBytes.Length; i++)
+                builder.Add(Convert.ToByte(hexBytes[i], 16));
         }
 
     }
@@ -133,7 +133,7 @@ namespace AssetParser
                 builder.AddBits(theData.GetValue<int>(3));
                 builder.AddBits(theData.GetValue<int>(4));
                 builder.AddBits(theData.GetValue<int>(5));
-                builder.AddRange(BitConverter.GetBytes(0));
+                builder.AddBits(0);
                 builder.AddBits(theData.GetValue<int>(6));
                 builder.AddBits(theData.GetValue<int>(7));
         }
@@ -192,9 +192,9 @@ namespace AssetParser
 
         public static void Rebuild(List<byte> builder, SaveObject theData, CoreItem theObj)
         {
-            var hexString = theData.GetValue<string>(0).Split('-');
-            for(int i = 0; i < hexString.Length; i++)
-                builder.Add(Convert.ToByte(hexString[i], 16));
+            var hexBytes = theData.GetValue<string>(0).Split('-');
+            for(int i = 0; i < hexBytes.Length; i++)
+                builder.Add(Convert.ToByte(hexBytes[i], 16));
         }
     }
     public class LinearColorStruct : SaveObject
