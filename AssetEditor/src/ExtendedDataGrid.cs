@@ -51,9 +51,9 @@ namespace AssetEditor
         }
         void RefreshRowNumbers()
         {
-            int index = this.Items.Count;
-            for (int i = 0; i < index; i++)
-                RefreshRowNumber((DataGridRow)this.ItemContainerGenerator.ContainerFromIndex(i));
+            int count = Items.Count;
+            for (int i = 0; i < count; i++)
+                RefreshRowNumber((DataGridRow)ItemContainerGenerator.ContainerFromIndex(i));
         }
 
         private void RefreshRowNumber(DataGridRow row)

@@ -66,10 +66,7 @@ namespace AssetParser
             NameString = ImportName;
             SubTypeString = ImportType;
             foreach (var i in TheStats)
-            {
-                var t = (SaveObject)i;
-                t.UpdateRef(fileReader);
-            }
+                ((SaveObject)i).UpdateRef(fileReader);
             foreach (var i in TheSubs)
                 i.UpdateRefs(fileReader);
         }
